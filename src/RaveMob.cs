@@ -258,7 +258,7 @@ namespace RiftMagic.Companion.Rave
             if (!_exploded && now >= end - _explodeEarly)
             {
                 _exploded = true;
-                string puff = RaveBeat.PuffOf(_character, "vfx_corpse_destruction_small");
+                EffectList puff = RaveBeat.PuffOf(_character, "vfx_corpse_destruction_small");
                 RaveBeat.Burst(puff, _character.GetCenterPoint(), _nview.IsOwner());
                 if (_visual != null) _visual.gameObject.SetActive(false);
                 if (_eyeGlows != null) foreach (Transform eye in _eyeGlows) if (eye != null) eye.gameObject.SetActive(false);
@@ -600,7 +600,7 @@ namespace RiftMagic.Companion.Rave
             if (!_sawParty && !party && RaveBeat.Now > _start + StareSeconds)
             {
                 Vector3 at = _character.GetCenterPoint();
-                string puff = RaveBeat.PuffOf(_character, "vfx_corpse_destruction_small");
+                EffectList puff = RaveBeat.PuffOf(_character, "vfx_corpse_destruction_small");
                 RaveBeat.Burst(puff, at, true);
                 ZNetScene.instance.Destroy(gameObject);
                 return;

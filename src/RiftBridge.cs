@@ -53,6 +53,10 @@ namespace RiftMagic.Companion
             CommandManager.Instance.AddConsoleCommand(new BonesCommand());
             CommandManager.Instance.AddConsoleCommand(new SummonCommand());
             CommandManager.Instance.AddConsoleCommand(new ServerRestart.Command());
+            CommandManager.Instance.AddConsoleCommand(new SealRave.Command());
+            CommandManager.Instance.AddConsoleCommand(new Rave.RaveMob.SpeedCommand());
+            CommandManager.Instance.AddConsoleCommand(new SerpentTaming.TameCommand());
+            CommandManager.Instance.AddConsoleCommand(new Items.BearPieItem.PoseCommand());
         }
 
         /// <summary>Picks the species a command operates on: its own word first, then the
@@ -354,7 +358,7 @@ namespace RiftMagic.Companion
             public override void Run(string[] args)
             {
                 List<string> queue = args.ToList();
-                if (queue.Count == 1 && queue[0].Equals("off", StringComparison.OrdinalIgnoreCase))
+                if (queue.Count > 0 && queue[queue.Count - 1].Equals("off", StringComparison.OrdinalIgnoreCase))
                 {
                     BoneMarker.Hide();
                     CompanionCommands.Print("Bone marker off.");

@@ -69,7 +69,7 @@ namespace RiftMagic.Creatures
                 throw new System.InvalidOperationException("Could not clone the Surtling's fireball.");
             }
 
-            StaffBuilder.Tint(bolt, BoltColor, boost: 1.2f);
+            StaffBuilder.Tint(bolt, BoltColor, emissionBoost: 1.2f);
             Recolour(bolt, BoltColor);
 
             Projectile projectile = bolt.GetComponent<Projectile>();
@@ -119,7 +119,7 @@ namespace RiftMagic.Creatures
                 return;
             }
 
-            StaffBuilder.Tint(prefab, BodyColor, boost: 0.8f);
+            StaffBuilder.Tint(prefab, BodyColor, emissionBoost: 0.8f);
 
             ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$riftmagic_item_trophy_riftling";

@@ -190,7 +190,7 @@ namespace RiftMagic.Companion
             else
             {
                 Jotunn.Logger.LogInfo($"Rift companion '{name}' pulled from {zdo.GetPosition()} to {playerName} at {target}.");
-                CompanionStable.MoveUnloaded(zdo, target, sender, false);
+                CompanionStable.MoveUnloaded(zdo, target, sender, false, playerName);
             }
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, RecallResultRpc, id,
                 (int)Result.Recalled, name);

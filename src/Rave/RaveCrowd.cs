@@ -7,6 +7,26 @@ using UnityEngine;
 
 namespace RiftMagic.Companion.Rave
 {
+    /// <summary>
+    /// What a dancer does at the rave, kept in its ZDO; 0 is no role. The Elakings all circle the
+    /// centre and the Jotuns dance, so the crowd's names share RaveMob's values.
+    /// </summary>
+    internal enum RaveRole
+    {
+        None = 0,
+        BabySeal,
+        Greydwarf,
+        Elaking,
+        ElakingFrog = Elaking,
+        ElakingHead = Elaking,
+        ElakingDance,
+        JotunDance = ElakingDance,
+        Gammeltroll,
+        Witch,
+        BabyElaking,
+        GreydwarfShaman
+    }
+
     internal static class RaveCrowd
     {
         internal static readonly int RoleKey = "RM_rave_role".GetStableHashCode();

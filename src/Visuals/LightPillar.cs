@@ -157,7 +157,7 @@ namespace RiftMagic.Visuals
 
             if (_kind == Kind.Departure)
             {
-                _sigil = Sigil.Create(transform, _radius * 2f, bright: true, out _sigilMaterial);
+                _sigil = Sigil.Create(transform, _radius * 2f, ownMaterial: true, out _sigilMaterial);
                 if (_sigil != null) _sigil.localPosition = Vector3.up * TaperSpan;
             }
 

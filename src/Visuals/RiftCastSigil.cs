@@ -224,7 +224,7 @@ namespace RiftMagic.Visuals
                 _light.shadows = LightShadows.None;
 
                 // Bright, so it reads in the sun rather than only at night.
-                _quad = Sigil.Create(_root.transform, 1f, bright: true, out _material);
+                _quad = Sigil.Create(_root.transform, 1f, ownMaterial: true, out _material);
             }
         }
     }

@@ -7,6 +7,13 @@ using UnityEngine;
 
 namespace RiftMagic.Companion
 {
+    /// <summary>How a companion fights, kept in its ZDO as an int whose default 0 is Aggressive.</summary>
+    internal enum CompanionStance
+    {
+        Aggressive = 0,
+        Defensive = 1
+    }
+
     internal class RiftCompanion : MonoBehaviour
     {
         internal const string RecallRpc = "RM_PetRecall";
@@ -1229,7 +1236,7 @@ namespace RiftMagic.Companion
             var zdo = _nview.GetZDO();
             var food = CompanionFood.Load(zdo);
             var result = food.Eat(prefab, shared, CompanionFood.Now);
-            if (result != CompanionFood.EatResult.Accepted
+            if (result != CompanionFood.EatResult.Ate
                 && result != CompanionFood.EatResult.Refreshed) return;
 
             food.Save(zdo);

@@ -41,6 +41,7 @@ namespace RiftMagic.Config
         // Rift Companion saddle & Serpent pearl.
         internal static ConfigEntry<bool>  ShareServer;
         internal static ConfigEntry<bool>  SharePlayerNames;
+        internal static ConfigEntry<string> ServerListEndpoint;
         internal static ConfigEntry<float> MountSpecialEitr;
         internal static ConfigEntry<float> MountSpecialDamage;
         internal static ConfigEntry<float> SaddleShade;
@@ -456,6 +457,9 @@ namespace RiftMagic.Config
                 Local<bool>(cfg, "Telemetry", "SharePlayerNames", true,
                     "With ShareServer on, include the character names of the players on your " +
                     "server. Off: only how many there are.");
+            ServerListEndpoint =
+                Local<string>(cfg, "Telemetry", "ServerListEndpoint", RiftMagic.Net.ServerBeacon.DefaultEndpoint,
+                    "With ShareServer on, where the server list reports are posted.");
 
             UseCustomSkill =
                 Admin<bool>(cfg, "General", "UseCustomSkill", true,

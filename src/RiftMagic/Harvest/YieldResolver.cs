@@ -5,6 +5,15 @@ using UnityEngine;
 
 namespace RiftMagic.Harvest;
 
+/// <summary>What becomes of a target the rift has resolved: only Dissolve removes it.</summary>
+internal enum ResolveResult
+{
+    Skip,
+    Dissolve,
+    Survives,
+    BossResisted
+}
+
 /// <summary>
 ///     Works out what a target yields when it is dissolved and adds it to a
 ///     <see cref="HarvestManifest" />. Drop tables are read at their best roll, fallen trees and

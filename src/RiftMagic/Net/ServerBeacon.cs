@@ -18,7 +18,9 @@ namespace RiftMagic.Net
     /// </summary>
     internal static class ServerBeacon
     {
-        private const string Endpoint = "https://riftlist.example/functions/v1/report";
+        internal const string DefaultEndpoint = "https://riftlist.example/functions/v1/report";
+
+        private static string Endpoint => RiftConfig.ServerListEndpoint.Value;
 
         private const float FirstReportDelay = 60f;
         private const float ReportInterval = 300f;

@@ -70,6 +70,7 @@ namespace RiftMagic
             int patchFailures = 0;
             foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(RiftMagicPlugin).Assembly))
             {
+                if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
                     _harmony.CreateClassProcessor(type).Patch();
@@ -268,7 +269,7 @@ namespace RiftMagic
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             RiftCastSigil.Reset();
             RiftDelivery.Reset();
         }

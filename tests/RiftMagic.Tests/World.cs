@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.IO;
+using RiftMagic.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RiftMagic.Tests
+{
+    /// <summary>
+    /// The one world the tests share: the plug-in started once, as the example starts it, with
+    /// every log line kept.
+    /// </summary>
+    internal static class World
+    {
+        internal static readonly List<string> Log = new List<string>();
+
+        internal static readonly string Root = Path.Combine(Path.GetTempPath(), "riftmagic-tests-" + System.Guid.NewGuid().ToString("N"));
+
+        private static bool _started;
+
+        internal static void Start()
+        {
+            if (_started)
+            {
+                return;
+            }
+            _started = true;
+            Jotunn.Logger.Logged += (level, text) =>
+            {
+                lock (Log)
+                {
+                    Log.Add(level + ": " + text);
+                }
+            };
+            Host.Start(Root);
+        }
+
+        /// <summary>Log lines written since <paramref name="mark"/> (a count taken from Log.Count).</summary>
+        internal static List<string> LogSince(int mark)
+        {
+            lock (Log)
+            {
+                return Log.GetRange(mark, Log.Count - mark);
+            }
+        }
+    }
+}
