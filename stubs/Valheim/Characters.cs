@@ -463,6 +463,11 @@ public class Character : MonoBehaviour
         }
 
         Vector3 velocity = move * speed + m_pushForce;
+        if (m_body != null)
+        {
+            m_body.linearVelocity = new Vector3(velocity.x, m_body.linearVelocity.y, velocity.z);
+        }
+
         if (velocity.sqrMagnitude > 0f)
         {
             transform.position = transform.position + velocity * dt;

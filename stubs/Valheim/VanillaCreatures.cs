@@ -31,7 +31,7 @@ public static partial class Vanilla
     private static void MakeCreatures()
     {
         // Tameable animals, each eating its own foods.
-        Tame(Creature("Wolf", Faction.MountainMonsters, 80f, 1f, 1.5f, false, true, new[] { "Wolf_Attack1", "Wolf_Attack2", "Wolf_Attack3" },
+        Tame(Creature("Wolf", Faction.MountainMonsters, 80f, 1f, 1.5f, true, true, new[] { "Wolf_Attack1", "Wolf_Attack2", "Wolf_Attack3" },
             new[] { "RawMeat", "DeerMeat", "LoxMeat", "SerpentMeat" }, ("WolfPelt", 1, 2, 1f), ("WolfFang", 1, 1, 0.5f), ("TrophyWolf", 1, 1, 0.1f)), 1800f);
         Tame(Creature("Boar", Faction.ForestMonsters, 10f, 0.8f, 1.1f, true, true, new[] { "boar_base_attack" },
             new[] { "Raspberry", "Blueberries", "Mushroom" }, ("RawMeat", 1, 1, 1f), ("LeatherScraps", 1, 1, 1f), ("TrophyBoar", 1, 1, 0.15f)), 1800f);
@@ -41,6 +41,12 @@ public static partial class Vanilla
             new[] { "Vineberry" }, ("AsksvinMeat", 2, 3, 1f), ("AskHide", 1, 2, 1f), ("TrophyAsksvin", 1, 1, 0.1f)), 2000f), "SaddleAsksvin");
         Saddle(Tame(Creature("Moose", Faction.MountainMonsters, 900f, 2.4f, 3f, true, true, new[] { "moose_horns" },
             new[] { "Cloudberry" }, ("MooseHide", 2, 3, 1f), ("MooseSinew", 1, 2, 1f)), 2400f), "SaddleMoose");
+        // The Lox tramples what it runs through: a run-hit area it switches on while it runs.
+        Transform trample = Child(Find("Lox").transform, "RunDamage", Vector3.zero);
+        trample.gameObject.SetActive(false);
+        Aoe runHit = trample.gameObject.AddComponent<Aoe>();
+        (runHit.m_radius, runHit.m_ttl, runHit.m_hitInterval, runHit.m_damage.m_blunt) = (1.5f, 0f, 0.5f, 30f);
+        Find("Lox").AddComponent<MovementDamage>().m_runDamageObject = trample.gameObject;
         Tame(Creature("Hen", Faction.AnimalsVeg, 20f, 0.5f, 0.5f, false, true, new string[0],
             new[] { "Barley" }, ("ChickenMeat", 1, 1, 1f), ("Feathers", 1, 2, 1f)), 600f);
         // A cub grows into a wolf: tame, but not yet a companion.

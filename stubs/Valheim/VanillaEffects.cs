@@ -63,8 +63,8 @@ public static partial class Vanilla
         heal.m_hitEnemy = false;
         heal.m_hitFriendly = true;
 
-        // The fenring's flame breath, with its flames on a child of their own.
-        Area("Fenring_attack_flames_aoe", Fire, 3f, 1f, new HitData.DamageTypes { m_fire = 30f, m_slash = 10f });
+        // The fenring's flame breath, with its flames on a child of their own; it spares the breather's friends.
+        Area("Fenring_attack_flames_aoe", Fire, 3f, 1f, new HitData.DamageTypes { m_fire = 30f, m_slash = 10f }).m_hitFriendly = false;
     }
 
     private static GameObject Vfx(string name, Color color, float seconds, bool light = false)

@@ -25,8 +25,9 @@ public static partial class Vanilla
         Weapon(harpoon, AnimationState.OneHanded, Skills.SkillType.None, new HitData.DamageTypes { m_pierce = 20f },
             Aimed(Shoot("spear_throw", "spear_chitin_projectile", 0f, 25f)), new Attack());
         harpoon.m_itemData.m_shared.m_attackStatusEffect = harpooned;
-        // The Serpent swims fast with its back out of the water.
+        // The Serpent swims fast with its back out of the water, and keeps to the sea.
         Character serpent = Find("Serpent").GetComponent<Character>();
+        serpent.GetComponent<MonsterAI>().m_avoidLand = true;
         serpent.m_swimSpeed = 8f;
         serpent.m_swimDepth = 0.5f;
 

@@ -281,9 +281,28 @@ public class Hud : MonoBehaviour
 
     public static Hud instance => m_instance;
 
+    /// <summary>The placeholder HUD: the mount panel (health bar above the stamina bar, its figure inside), and the eitr bar with its flash.</summary>
     public void Awake()
     {
         m_instance = this;
+        m_mountPanel = new GameObject("MountPanel");
+        m_mountPanel.transform.SetParent(transform, false);
+        m_mountHealthBarFast = Bar("health_fast", m_mountPanel.transform, 20f);
+        m_mountStaminaBar = Bar("stamina_fast", m_mountPanel.transform, 0f);
+        m_mountStaminaText = new GameObject("StaminaText").AddComponent<TextMeshProUGUI>();
+        m_mountStaminaText.transform.SetParent(m_mountStaminaBar.transform, false);
+        m_eitrBarFast = Bar("eitr_fast", transform, -60f);
+        m_eitrBarFast.SetColor(new Color(0.6f, 0.2f, 0.9f));
+        m_eitrAnimator = m_eitrBarFast.gameObject.AddComponent<Animator>();
+        m_mountPanel.SetActive(false);
+    }
+
+    private static GuiBar Bar(string name, Transform parent, float y)
+    {
+        GameObject bar = new GameObject(name);
+        bar.transform.SetParent(parent, false);
+        bar.transform.localPosition = new Vector3(0f, y, 0f);
+        return bar.AddComponent<GuiBar>();
     }
 
     public void OnDestroy()

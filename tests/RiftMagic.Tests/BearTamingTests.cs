@@ -63,8 +63,8 @@ namespace RiftMagic.Tests
         public void APieInHandLuresAndCalmsABjornUntilHitMakesItAngry()
         {
             World.Start();
-            Character bear = Bear("Bjorn", new Vector3(1200f, 0f, 0f));
-            Player player = PlayerAt(new Vector3(1200f, 0f, 20f));
+            Character bear = Bear("Bjorn", new Vector3(6000f, 0f, 0f));
+            Player player = PlayerAt(new Vector3(6000f, 0f, 20f));
             ItemDrop.ItemData pie = player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("RM_BlueberryPie"), 1);
             player.EquipItem(pie);
             try
@@ -96,10 +96,10 @@ namespace RiftMagic.Tests
             World.Start();
             float minutes = RiftConfig.BearTamingMinutes.Value;
             RiftConfig.BearTamingMinutes.Value = 0.1f; // 6 s: two 3 s taming ticks unfed by pie, one with it
-            PlayerAt(new Vector3(1300f, 0f, 200f));
-            Character bear = Bear("Bjorn", new Vector3(1300f, 0f, 0f));
+            PlayerAt(new Vector3(6100f, 0f, 200f));
+            Character bear = Bear("Bjorn", new Vector3(6100f, 0f, 0f));
             RiftConfig.BearTamingMinutes.Value = minutes;
-            GameObject pie = Object.Instantiate(ZNetScene.instance.GetPrefab("RM_BlueberryPie"), new Vector3(1302f, 0f, 0f), Quaternion.identity);
+            GameObject pie = Object.Instantiate(ZNetScene.instance.GetPrefab("RM_BlueberryPie"), new Vector3(6102f, 0f, 0f), Quaternion.identity);
             try
             {
                 Host.Run(1f);
@@ -120,9 +120,9 @@ namespace RiftMagic.Tests
             World.Start();
             float minutes = RiftConfig.BearWildMinutes.Value;
             RiftConfig.BearWildMinutes.Value = 0.05f; // 3 s
-            Player player = PlayerAt(new Vector3(1400f, 0f, 35f));
-            Character bear = Bear("Unbjorn", new Vector3(1400f, 0f, 0f));
-            Character bound = Bear("Unbjorn", new Vector3(1405f, 0f, 0f));
+            Player player = PlayerAt(new Vector3(6200f, 0f, 35f));
+            Character bear = Bear("Unbjorn", new Vector3(6200f, 0f, 0f));
+            Character bound = Bear("Unbjorn", new Vector3(6205f, 0f, 0f));
             Host.Frame();
             bear.GetComponent<Tameable>().Tame();
             bound.GetComponent<Tameable>().Tame();

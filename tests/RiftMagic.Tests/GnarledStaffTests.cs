@@ -31,6 +31,8 @@ namespace RiftMagic.Tests
             ground.AddComponent<BoxCollider>().size = new Vector3(80f, 1f, 80f);
             _made.Add(ground);
             Player = Spawn<Player>("Player", Vector3.zero);
+            // Named, so that no companion left by another test takes it for its player.
+            Player.SetPlayerID((long)x, "Spot" + x);
             Player.m_localPlayer = Player;
             Host.Frame();
         }

@@ -195,6 +195,10 @@ namespace RiftMagic.Tests
                 Assert.True(left.position.y > shut.y + 0.4f && left.position.z < 0f, "the eyes ride up and back with the lid");
                 Assert.True(seam.intensity > shutGlow * 1.5f, "the seam glows brighter while open");
 
+                if (!Terminal.m_cheat)
+                {
+                    Host.Type("devcommands");
+                }
                 Host.Type("rift_eyes chest spacing 0.4");
                 Host.Type("rift_eyes chest glow 0");
                 Host.Frame();

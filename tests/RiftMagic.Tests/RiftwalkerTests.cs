@@ -19,15 +19,19 @@ namespace RiftMagic.Tests
 
         private readonly Player _player;
         private readonly Vector3 _home;
+        private readonly Skills.Skill _skill;
+        private readonly float _level;
 
         public RiftwalkerTests()
         {
             World.Start();
             _player = Player.m_localPlayer;
             _home = _player.transform.position;
+            _skill = _player.GetSkills().GetSkill(RiftSkills.Skill);
+            _level = _skill.m_level;
         }
 
-        /// <summary>The player lets go, puts the staff away and goes back where the test found him.</summary>
+        /// <summary>The player lets go, puts the staff away, loses the test's skill and goes back where the test found him.</summary>
         public void Dispose()
         {
             _player.m_attackHold = _player.m_secondaryAttackHold = false;
@@ -35,6 +39,7 @@ namespace RiftMagic.Tests
             _player.UnequipItem(_player.m_rightItem, false);
             _player.GetInventory().RemoveAll();
             _player.m_foods.RemoveAll(f => f.m_name == EitrFood);
+            _skill.m_level = _level;
             Teleport(_player, _home);
             Host.Frame();
         }
@@ -49,9 +54,8 @@ namespace RiftMagic.Tests
             _player.m_foods.RemoveAll(f => f.m_name == EitrFood);
             _player.EatFood(new ItemDrop.ItemData { m_shared = { m_name = EitrFood, m_foodEitr = 300f, m_foodBurnTime = 3600f } });
             _player.m_eitr = 300f;
-            Skills.Skill rift = _player.GetSkills().GetSkill(RiftSkills.Skill);
-            rift.m_level = skill;
-            rift.m_accumulator = 0f;
+            _skill.m_level = skill;
+            _skill.m_accumulator = 0f;
             ItemDrop.ItemData staff = _player.GetInventory().AddItem(ZNetScene.instance.GetPrefab(StaffFactory.StaffPrefabName), 1);
             _player.EquipItem(staff, false);
             Host.Run(0.1f);
@@ -129,8 +133,7 @@ namespace RiftMagic.Tests
 
         private float SkillProgress()
         {
-            Skills.Skill rift = _player.GetSkills().GetSkill(RiftSkills.Skill);
-            return rift.m_level * 1000f + rift.m_accumulator;
+            return _skill.m_level * 1000f + _skill.m_accumulator;
         }
 
         private void Channel(float seconds, bool attack = false)

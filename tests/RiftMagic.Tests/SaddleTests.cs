@@ -6,9 +6,11 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>Rift saddles: crafted, learned, bound to a tamed creature, taken off.</summary>
-    public class SaddleTests
+    /// <summary>Rift saddles: crafted, learned, bound to a tamed creature, taken off. Each test's companions leave with it.</summary>
+    public class SaddleTests : System.IDisposable
     {
+        public void Dispose() => ReleaseAll();
+
         /// <summary>A creature of <paramref name="prefab"/> at <paramref name="at"/>, tamed and named unless told not, the player moved beside it.</summary>
         internal static Character SpawnTame(string prefab, Vector3 at, bool tame = true, string name = "Kori")
         {
@@ -65,6 +67,7 @@ namespace RiftMagic.Tests
         internal static ItemDrop.ItemData GiveItem(string prefab, int quality = 1, int amount = 1)
         {
             ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
+            Assert.True(item != null, "no room in the inventory for " + prefab);
             item.m_quality = quality;
             return item;
         }

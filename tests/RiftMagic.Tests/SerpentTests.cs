@@ -154,7 +154,7 @@ namespace RiftMagic.Tests
             FishingFloat cast = Cast();
             Fish fish = Spawn<Fish>("Fish1", cast.transform.position + Vector3.down);
             Character near = Spawn<Character>("Serpent", new Vector3(4200f, -1f, 56f));
-            Character far = Spawn<Character>("Serpent", new Vector3(4200f, -1f, -55f));
+            Character far = Spawn<Character>("Serpent", new Vector3(4200f, -1f, 66f));
             Host.Run(2.5f);
             SerpentLure lure = near.GetComponent<SerpentLure>();
             Assert.NotNull(lure);
@@ -291,8 +291,12 @@ namespace RiftMagic.Tests
             Tameable tameable = serpent.GetComponent<Tameable>();
             Angler.transform.position = new Vector3(4800f, 0.5f, 10f);
             Assert.Equal("", tameable.GetHoverText());
+            if (!Terminal.m_cheat)
+            {
+                Host.Type("devcommands");
+            }
             Host.Type("rift_tameserpent");
-            Assert.True(tameable.IsTamed(), string.Join("|", Host.TakeOutput()));
+            Assert.True(tameable.IsTamed());
             Assert.Equal("$hud_tamehappy", tameable.GetStatusString());
             Assert.NotEqual("", tameable.GetHoverText());
             Vector3 center = serpent.GetCenterPoint();
@@ -301,6 +305,24 @@ namespace RiftMagic.Tests
             serpent.Damage(hit);
             Host.Frame();
             Assert.Equal(1, PearlsNear(center));
+        }
+
+        [Fact]
+        public void HarpooningYourOwnBoundSerpentPutsYouInItsSaddle()
+        {
+            Vector3 at = new Vector3(4900f, -1f, 0f);
+            RiftCompanion pet = SaddleTests.BindCompanion("Serpent", at);
+            Sadle saddle = pet.GetComponent<Tameable>().m_saddle;
+            Angler.transform.position = at + new Vector3(0f, 1f, -12f);
+            Angler.SetLookDir(pet.GetComponent<Character>().GetCenterPoint() + Vector3.up * 0.5f - (Angler.transform.position + Vector3.up + Vector3.forward * 1.5f));
+            Angler.EquipItem(Angler.GetInventory().AddItem(ZNetScene.instance.GetPrefab("SpearChitin"), 1));
+            Controls(attack: true);
+            Host.Run(1f);
+            Assert.Same(saddle, Angler.GetDoodadController());
+            Assert.True(Angler.IsAttached());
+            Assert.Empty(pet.GetComponent<Character>().GetSEMan().GetStatusEffects().OfType<SE_Harpooned>());
+            Remove();
+            SaddleTests.ReleaseAll("Serpent");
         }
     }
 }

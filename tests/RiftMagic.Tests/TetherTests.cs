@@ -6,9 +6,11 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>The Rift Tether: a ring that calls a rift companion to the player's side.</summary>
-    public class TetherTests
+    /// <summary>The Rift Tether: a ring that calls a rift companion to the player's side. Each test's companions leave with it.</summary>
+    public class TetherTests : System.IDisposable
     {
+        public void Dispose() => SaddleTests.ReleaseAll();
+
         /// <summary>A fresh ring in the player's inventory, set to call <paramref name="species"/> (any companion when empty), its cooldown cleared.</summary>
         private static ItemDrop.ItemData Ring(string species = "")
         {
@@ -92,7 +94,7 @@ namespace RiftMagic.Tests
             {
                 Assert.Contains("Kori the Rift Serpent is pulled through the rift to your side.", Wear(Ring("Serpent")));
                 Assert.Equal(10f, serpent.transform.position.y, 3);
-                Assert.True(Vector3.Distance(serpent.transform.position, Player.m_localPlayer.transform.position) < 10f);
+                Assert.True(Utils.DistanceXZ(serpent.transform.position, Player.m_localPlayer.transform.position) < 10f);
             }
             finally
             {

@@ -621,7 +621,7 @@ namespace RiftMagic.Companion
         private static Vector3 Flat(Vector3 v)
         {
             v.y = 0f;
-            return v.sqrMagnitude > 1e-6f ? v.normalized : Vector3.forward;
+            return v;
         }
 
         // ----- the effect -------------------------------------------------------------------------
