@@ -5,6 +5,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using RiftMagic.Config;
 using RiftMagic.Example;
+using RiftMagic.Net;
 using UnityEngine;
 using Xunit;
 
@@ -65,7 +66,7 @@ namespace RiftMagic.Tests
         }
 
         [Fact]
-        public void OpenServerReportsToTheListEveryFiveMinutes()
+        public void OpenServerReportsToTheListAfterAMinuteThenEveryFive()
         {
             World.Start();
             var astrid = new ZNetPeer(null, false) { m_uid = 5151, m_playerName = "Astrid" };
@@ -73,8 +74,13 @@ namespace RiftMagic.Tests
             ZNet.m_serverPassword = "secret";
             try
             {
+                // The list loop afresh, as the Game.Start postfix starts it.
+                ZNet.instance.StopAllCoroutines();
+                ServerBeacon.Start();
                 int count = Online().Count;
-                Assert.True(RunUntil(() => Online().Count > count, 305f));
+                Host.Run(59f);
+                Assert.Equal(count, Online().Count);
+                Assert.True(RunUntil(() => Online().Count > count, 2f));
                 JObject report = Online().Last();
                 Assert.Equal("Rift Magic", (string)report["name"]);
                 Assert.Equal("RiftMagic", (string)report["world"]);
@@ -86,9 +92,9 @@ namespace RiftMagic.Tests
 
                 // Five minutes on, the next report; without names once they aren't to be shared.
                 RiftConfig.SharePlayerNames.Value = false;
-                Host.Run(299f);
+                Host.Run(298.5f);
                 Assert.Equal(count + 1, Online().Count);
-                Assert.True(RunUntil(() => Online().Count > count + 1, 5f));
+                Assert.True(RunUntil(() => Online().Count > count + 1, 3f));
                 report = Online().Last();
                 Assert.Empty(report["playerNames"]);
                 Assert.Equal(ZNet.instance.GetPeers().Count + 1, (int)report["players"]);
@@ -104,18 +110,14 @@ namespace RiftMagic.Tests
         private static System.Collections.Generic.List<JObject> Online() =>
             Host.ServerList.Reports.Select(JObject.Parse).Where(r => (bool)r["online"]).ToList();
 
-        /// <summary>Steps frames until the condition holds (the report's HTTP lands in real time) or the game time runs out.</summary>
+        /// <summary>Steps frames until the condition holds or the game time runs out, then gives a report sent by then real time to land.</summary>
         private static bool RunUntil(Func<bool> done, float seconds)
         {
             for (float t = 0f; t < seconds && !done(); t += Host.FrameSeconds)
             {
                 Host.Frame();
-                if (t > seconds - 1f)
-                {
-                    Thread.Sleep(5);
-                }
             }
-            return done();
+            return SpinWait.SpinUntil(done, 10000);
         }
     }
 }
