@@ -63,7 +63,7 @@ public class BaseAI : MonoBehaviour
         return null;
     }
 
-    /// <summary>Tamed creatures side with players; animals are nobody's enemy; otherwise factions differ.</summary>
+    /// <summary>Tamed creatures side with players; a wild animal takes everyone for a threat, nobody hunts animals; otherwise factions differ.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
@@ -79,7 +79,7 @@ public class BaseAI : MonoBehaviour
             return false;
         }
 
-        return factionA != Character.Faction.AnimalsVeg && factionB != Character.Faction.AnimalsVeg;
+        return factionA == Character.Faction.AnimalsVeg || factionB != Character.Faction.AnimalsVeg;
     }
 
     /// <summary>The closest living enemy within view range.</summary>
