@@ -5,10 +5,20 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>Riding a rift companion from the rider's own controls: speeds, jumps, the saddle's stamina, swings, specials, breath, trample, peck.</summary>
-    public class RidingTests
+    /// <summary>Riding a rift companion from the rider's own controls: speeds, jumps, the saddle's stamina, swings, specials, breath, trample, peck.
+    /// Each test's rider gets off, and its companions and foes leave with it.</summary>
+    public class RidingTests : System.IDisposable
     {
+        private readonly System.Collections.Generic.List<Character> _foes = new System.Collections.Generic.List<Character>();
+
         private static Player Rider => Player.m_localPlayer;
+
+        public void Dispose()
+        {
+            Rider.StopDoodadControl();
+            SaddleTests.ReleaseAll();
+            _foes.ForEach(foe => ZNetScene.instance.Destroy(foe.gameObject));
+        }
 
         /// <summary>The rider's input of one frame, as the player's controller hands it to Player.SetControls.</summary>
         private static void Controls(Vector3 move = default(Vector3), bool attack = false, bool secondary = false, bool jump = false, bool crouch = false, bool run = false)
@@ -38,8 +48,6 @@ namespace RiftMagic.Tests
         /// <summary>A bound companion with <paramref name="stars"/> stars, ridden.</summary>
         private static RiftCompanion Mount(string prefab, Vector3 at, int stars = 0, int quality = 1)
         {
-            World.Start();
-            Rider.StopDoodadControl();
             RiftCompanion pet = SaddleTests.BindCompanion(prefab, at, quality);
             Stars(pet, stars);
             Use(pet);
@@ -48,11 +56,12 @@ namespace RiftMagic.Tests
             return pet;
         }
 
-        /// <summary>A wild <paramref name="prefab"/> asleep at <paramref name="at"/>: it stands still and is anyone's foe.</summary>
-        private static Character Foe(Vector3 at, string prefab = "TrollFrost")
+        /// <summary>A wild frost troll asleep at <paramref name="at"/>: it stands still and is anyone's foe.</summary>
+        private Character Foe(Vector3 at)
         {
-            Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
+            Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab("TrollFrost"), at, Quaternion.identity).GetComponent<Character>();
             foe.GetComponent<MonsterAI>().m_sleeping = true;
+            _foes.Add(foe);
             Host.Frame();
             return foe;
         }
@@ -120,7 +129,6 @@ namespace RiftMagic.Tests
             Host.Run(2f);
             Assert.Equal(8f, Speed(serpent), 1);
             Assert.Equal(health, serpent.GetHealth());
-            Controls(crouch: true);
         }
 
         [Fact]
@@ -166,7 +174,8 @@ namespace RiftMagic.Tests
             Character lox = pet.GetComponent<Character>();
             Character foe = Foe(new Vector3(7500f, 0f, 2f));
             Rider.SetLookDir(Vector3.forward);
-            Rider.EquipItem(SaddleTests.GiveItem("Club"));
+            ItemDrop.ItemData club = SaddleTests.GiveItem("Club");
+            Rider.EquipItem(club);
             float loxHealth = lox.GetHealth(), foeHealth = foe.GetHealth();
 
             Controls(attack: true);
@@ -178,8 +187,8 @@ namespace RiftMagic.Tests
             Assert.Equal(loxHealth, lox.GetHealth());
             Assert.True(Rider.m_animator.GetBool(Rider.m_attachAnimation));
             Assert.True(Rider.IsAttached());
-            Controls(crouch: true);
-            Rider.UnequipItem(Rider.GetRightItem());
+            Rider.UnequipItem(club);
+            Rider.GetInventory().RemoveItem(club);
         }
 
         [Fact]
@@ -226,7 +235,6 @@ namespace RiftMagic.Tests
             Assert.True(bar.gameObject.activeSelf);
             Assert.True(bar.position.y < Hud.instance.m_mountStaminaBar.transform.position.y);
             Assert.Equal(1f, bar.GetComponent<GuiBar>().GetValue(), 2);
-            Controls(crouch: true);
         }
 
         [Theory]
@@ -248,7 +256,6 @@ namespace RiftMagic.Tests
             Host.Run(1f);
             Assert.Equal(health - damage * 1.75f, foe.GetHealth(), 2);
             Assert.Equal(far.GetMaxHealth(), far.GetHealth());
-            Controls(crouch: true);
         }
 
         [Fact]
@@ -261,7 +268,6 @@ namespace RiftMagic.Tests
             Assert.Contains(seal, SealMount.Flopping);
             Host.Run(1.5f);
             Assert.DoesNotContain(seal, SealMount.Flopping);
-            Controls(crouch: true);
         }
 
         [Fact]
@@ -306,7 +312,6 @@ namespace RiftMagic.Tests
                 Host.Frame();
             }
             Assert.Equal(health - 60f * 1.75f, foe.GetHealth(), 2);
-            Controls(crouch: true);
         }
 
         [Fact]
