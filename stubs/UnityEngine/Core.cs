@@ -282,12 +282,16 @@ namespace UnityEngine
             }
         }
 
-        internal override void DestroyComponent(bool detach)
+        private bool m_dying;
+
+        /// <summary>OnDisable and OnDestroy, once: as in Unity, all the scripts of a destroyed object hear them before any is gone.</summary>
+        internal void WillDestroy()
         {
-            if (m_isDestroyed)
+            if (m_isDestroyed || m_dying)
             {
                 return;
             }
+            m_dying = true;
             if (gameObject != null && gameObject.activeInHierarchy)
             {
                 Deactivate();
@@ -298,6 +302,15 @@ namespace UnityEngine
             {
                 Messages.Call(this, Msg.OnDestroy);
             }
+        }
+
+        internal override void DestroyComponent(bool detach)
+        {
+            if (m_isDestroyed)
+            {
+                return;
+            }
+            WillDestroy();
             base.DestroyComponent(detach);
         }
     }
@@ -562,6 +575,10 @@ namespace UnityEngine
             if (m_isDestroyed)
             {
                 return;
+            }
+            foreach (MonoBehaviour mb in GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                mb.WillDestroy();
             }
             foreach (Component c in m_components.ToArray())
             {

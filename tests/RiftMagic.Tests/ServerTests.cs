@@ -51,13 +51,13 @@ namespace RiftMagic.Tests
 
             Host.Type("rift_restart 2");
             Host.Run(7f);
+            Assert.True(File.GetLastWriteTimeUtc(db) >= start);
             Assert.True(Application.isPlaying);
             Host.Run(1.5f);
             var shown = Host.TakeOutput();
             Assert.Contains("Asked the server to save and restart in 5 s. Only admins are obeyed.", shown);
             Assert.Equal(new[] { 5, 4, 3, 2, 1 }.Select(s => $"The server restarts in {s} s.").Append("The server is saving and restarting."),
                 shown.Where(l => l.StartsWith("The server ")));
-            Assert.True(File.GetLastWriteTimeUtc(db) >= start);
             Assert.False(Application.isPlaying);
 
             // Quitting shut the network down, and the server told the list it is offline.
