@@ -111,6 +111,11 @@ namespace RiftMagic.Tests
 
             Flop(1.5f);
             Assert.Equal(1, zdo.GetInt("RM_oiia_step"));
+
+            // Nothing for ResetSeconds (90) on the shared clock: the count starts again from one.
+            ZNet.instance.m_netTime += 91.0;
+            Flop(1.5f);
+            Assert.Equal(1, zdo.GetInt("RM_oiia_step"));
             Flop(0.1f);
             Assert.NotEqual(rest, visual.localRotation);
             Host.Run(0.5f);
@@ -122,22 +127,85 @@ namespace RiftMagic.Tests
             Assert.Contains("...", Flop(2f));
             Assert.True(SealRave.Of(seal).Frozen);
             Assert.Equal(1f, SealRave.Darkness);
-            RaveMob[] babies = RaveMob.All.Values.Where(m => m.name.StartsWith("Seal_Pup") && Vector3.Distance(m.transform.position, at) < 15f).ToArray();
-            Assert.Equal(6, babies.Length);
+            Assert.Equal(6, RaveMob.All.Values.Count(m => m.name.StartsWith("Seal_Pup") && Vector3.Distance(m.transform.position, at) < 15f));
 
-            // The fifth: the rider comes off, the seal rises in a rainbow coat, the crowd comes.
-            Flop(3f);
+            // The fifth: the rider comes off, the seal rises in a rainbow coat, the show starts and the crowd comes.
+            Renderer body = visual.GetComponentsInChildren<Renderer>().First();
+            Color coat = body.sharedMaterial.color;
+            Flop(0.5f);
             Assert.Null(Rider.m_doodadController);
             Assert.Equal(0, zdo.GetInt("RM_oiia_step"));
             Assert.False(SealRave.Of(seal).Frozen);
             Assert.True(visual.localPosition.y > 0.3f, "levitates");
+            Assert.NotEqual(coat, body.sharedMaterial.color);
             RaveShow show = seal.GetComponent<RaveShow>();
             Assert.True(show.Running);
             Assert.Contains("Info: The crowd has arrived (87).", World.LogSince(mark));
             RaveMob[] crowd = RaveMob.All.Values.Where(m => Vector3.Distance(m.transform.position, at) < 40f).ToArray();
-            System.Console.WriteLine(string.Join(", ", crowd.GroupBy(m => Utils.GetPrefabName(m.gameObject) + ":" + RaveCrowd.RoleOf(m.GetComponent<ZNetView>())).Select(g => g.Key + " " + g.Count())));
-            System.Console.WriteLine(string.Join("\n", World.LogSince(mark).Distinct()));
+            RaveMob Of(RaveRole role) => crowd.First(m => RaveCrowd.RoleOf(m.GetComponent<ZNetView>()) == role);
+            Character witch = Of(RaveRole.Witch).GetComponent<Character>();
+            Animator jotun = Of(RaveRole.JotunDance).GetComponent<Character>().m_animator;
+            Assert.True(witch.IsFlying() && witch.transform.position.y > 5f, "the Witches fly above");
+            Assert.True(jotun.GetBool("emote_dance"), "the Jotuns dance");
+
+            // A player dancing on the floor is lifted and spun with the beat, and put back when they stop.
+            ZDO me = Rider.m_nview.GetZDO();
+            me.Set(ZDOVars.s_emote, "dance");
+            Host.Frame();
+            Assert.True(Rider.transform.Find("Visual").localPosition.y > 0.9f, "the dancer floats");
+            me.Set(ZDOVars.s_emote, "");
+            Host.Frame();
+            Assert.Equal(0f, Rider.transform.Find("Visual").localPosition.y);
+
+            // Nobody's enemy, taking no damage and dealing none.
+            Character greydwarf = Of(RaveRole.Greydwarf).GetComponent<Character>();
+            Assert.False(BaseAI.IsEnemy(greydwarf, Rider));
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 50f;
+            hit.SetAttacker(Rider);
+            greydwarf.Damage(hit);
+            Assert.Equal(greydwarf.GetMaxHealth(), greydwarf.GetHealth());
+            float health = Rider.GetHealth();
+            hit = new HitData();
+            hit.m_damage.m_blunt = 50f;
+            hit.SetAttacker(greydwarf);
+            Rider.Damage(hit);
+            Host.Frame();
+            Assert.Equal(health, Rider.GetHealth());
+
+            // The song's end on the shared clock: Greydwarfs walk off, Jotuns bow; by the outro's end each has puffed away.
+            float near = Vector3.Distance(greydwarf.transform.position, at);
+            ZNet.instance.m_netTime = show.EndTime + 0.05;
+            Host.Run(2.5f);
+            Assert.True(Vector3.Distance(greydwarf.transform.position, at) > near + 2f, "the Greydwarf walks off");
+            Assert.Contains(new[] { "bow", "kneel", "despair", "point", "toast", "thumbsup", "blowkiss", "wave" }, b => jotun.GetBool("emote_" + b));
+            ZNet.instance.m_netTime = show.EndTime + RaveMob.OutroSeconds - 0.2;
+            Host.Run(0.5f);
+            Assert.DoesNotContain(RaveMob.All.Values, m => Vector3.Distance(m.transform.position, at) < 60f);
+            Assert.Equal(93, ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetPrefab() == "vfx_corpse_destruction_small".GetStableHashCode() && Vector3.Distance(z.GetPosition(), at) < 60f));
+            Assert.False(show.Running);
             Assert.DoesNotContain(World.LogSince(mark), l => l.StartsWith("Error"));
+        }
+
+        [Fact]
+        public void TheRaveCommandsRingARungAndSetTheEmoteSpeeds()
+        {
+            Character seal = SaddleTests.SpawnTame("Seal", new Vector3(9800f, 0f, 0f), tame: false, name: null);
+            Transform visual = seal.transform.Find("Visual");
+            Quaternion rest = visual.localRotation;
+            try
+            {
+                Assert.Equal("Rung 3. Sounds loaded: noise False, music False, slow False.", ConsoleCommandTests.Type("rift_oiia 3"));
+                Assert.NotEqual(rest, visual.localRotation);
+                Assert.Equal("Rave emote speeds: dance 3, vibe 1.6, headbang 2, cheer 2.5, laugh 1.8, flex 1.8", ConsoleCommandTests.Type("rift_ravespeed dance 3"));
+                Assert.Equal(3f, RaveMob.SpeedOf("dance"));
+                Assert.Equal("'spin' is not one of: all, dance, vibe, headbang, cheer, laugh, flex.", ConsoleCommandTests.Type("rift_ravespeed spin 2"));
+            }
+            finally
+            {
+                RaveMob.EmoteSpeeds["dance"] = 2.1f;
+                ZNetScene.instance.Destroy(seal.gameObject);
+            }
         }
     }
 }
