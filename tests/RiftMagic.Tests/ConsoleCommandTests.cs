@@ -129,6 +129,7 @@ namespace RiftMagic.Tests
             SaddleTests.ReleaseAll();
             Player.m_localPlayer.transform.position = new Vector3(9460f, 0f, 0f);
             Terminal.m_cheat = false;
+            Host.TakeOutput();
             Host.Type("rift_bones");
             Assert.Equal(new[] { "'rift_bones' is a cheat command: turn on devcommands first." }, Host.TakeOutput());
             Assert.Equal("No companion in sight. Look at one, or name a species that is nearby.", Type("rift_bones"));

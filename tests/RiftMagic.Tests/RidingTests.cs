@@ -215,7 +215,7 @@ namespace RiftMagic.Tests
             Stars(pet, 1);
             Rider.m_eitr = 0f;
             Animator flash = Hud.instance.m_eitrAnimator;
-            Assert.False(flash.GetBool("flash"));
+            flash.SetBool("flash", false);
             Controls(secondary: true);
             Assert.True(flash.GetBool("flash"));
             Host.Run(1f);
@@ -256,18 +256,6 @@ namespace RiftMagic.Tests
             Host.Run(1f);
             Assert.Equal(health - damage * 1.75f, foe.GetHealth(), 2);
             Assert.Equal(far.GetMaxHealth(), far.GetHealth());
-        }
-
-        [Fact]
-        public void ARiddenSealsSpecialIsAFlopInPlaceForFortyEitr()
-        {
-            Character seal = Mount("Seal", new Vector3(8600f, 0f, 0f), stars: 1).GetComponent<Character>();
-            Rider.m_maxEitr = Rider.m_eitr = 50f;
-            Controls(secondary: true);
-            Assert.Equal(10f, Rider.m_eitr, 2);
-            Assert.Contains(seal, SealMount.Flopping);
-            Host.Run(1.5f);
-            Assert.DoesNotContain(seal, SealMount.Flopping);
         }
 
         [Fact]

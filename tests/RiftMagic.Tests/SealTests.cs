@@ -81,7 +81,7 @@ namespace RiftMagic.Tests
             Assert.True(wobbled && balked, "wobbled " + wobbled + ", balked " + balked);
 
             // Flopping, it stays where it is.
-            Rider.m_maxEitr = Rider.m_eitr = 40f;
+            Rider.m_maxEitr = Rider.m_eitr = 50f;
             Controls(secondary: true);
             Assert.Contains(seal, SealMount.Flopping);
             Vector3 at = seal.transform.position;
