@@ -15,6 +15,9 @@ namespace RiftMagic.Example
         /// <summary>Seconds per frame step.</summary>
         public const float FrameSeconds = 1f / 30f;
 
+        /// <summary>The width of the world's land in metres, as Valheim's: 20 km across.</summary>
+        public const int WorldSize = 20000;
+
         public static RiftMagicPlugin Plugin { get; private set; }
 
         /// <summary>The stand-in public server list (stubs/ServerList) the server reports to.</summary>
@@ -51,6 +54,15 @@ namespace RiftMagic.Example
             main.AddComponent<Game>();
             Vanilla.Fill(scene, db);
             main.SetActive(true);
+
+            // The world's land, flat at height 0 as the world generator says, with open sea past its
+            // edge; and the game camera.
+            GameObject terrain = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            terrain.AddComponent<Heightmap>().m_width = WorldSize;
+            BoxCollider ground = terrain.AddComponent<BoxCollider>();
+            ground.center = new Vector3(0f, -0.5f, 0f);
+            ground.size = new Vector3(WorldSize, 1f, WorldSize);
+            new GameObject("_GameCamera").AddComponent<GameCamera>();
 
             // Game.Start runs on the first frame and spawns the local player.
             Frame();

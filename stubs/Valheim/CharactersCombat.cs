@@ -437,7 +437,7 @@ public class Attack
     }
 }
 
-/// <summary>Flies along its velocity until it meets a collider, the ground or the water, then hits and may spawn its payload.</summary>
+/// <summary>Flies along its velocity until it meets a collider (not another projectile), the ground or the water, then hits and may spawn its payload.</summary>
 public class Projectile : MonoBehaviour, IProjectile
 {
     public float m_gravity;
@@ -527,7 +527,7 @@ public class Projectile : MonoBehaviour, IProjectile
         {
             Collider collider = s_hits[i].collider;
             if (collider == null || s_hits[i].distance > best || collider.transform.IsChildOf(transform) || m_passed.Contains(collider)
-                || (m_owner != null && collider.transform.IsChildOf(m_owner.transform)))
+                || (m_owner != null && collider.transform.IsChildOf(m_owner.transform)) || collider.GetComponentInParent<Projectile>() != null)
             {
                 continue;
             }

@@ -221,6 +221,10 @@ public static partial class Vanilla
         shared.m_damages = damages;
         shared.m_aiAttackRange = range;
         shared.m_aiAttackInterval = interval;
+        if (attack.m_attackType == Attack.AttackType.Horizontal)
+        {
+            attack.m_attackRange = range;
+        }
         shared.m_animationState = AnimationState.OneHanded;
     }
 }

@@ -77,8 +77,6 @@ public static class StringExtensionMethods
 
 public static class Utils
 {
-    private static readonly System.Random s_uidRandom = new System.Random();
-
     /// <summary>The prefab name of an instance: its name up to the first '(' or space ("Wolf(Clone)" is "Wolf").</summary>
     public static string GetPrefabName(string name)
     {
@@ -98,12 +96,10 @@ public static class Utils
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
+    /// <summary>A random id from Unity's random numbers, so a seeded world draws the same ids.</summary>
     public static long GenerateUID()
     {
-        lock (s_uidRandom)
-        {
-            return 1L + (long)(s_uidRandom.NextDouble() * (int.MaxValue - 1));
-        }
+        return UnityEngine.Random.Range(1, int.MaxValue);
     }
 }
 

@@ -158,11 +158,9 @@ namespace RiftMagic.Tests
             ZDO zdo = pet.GetComponent<ZNetView>().GetZDO();
             Tameable tameable = pet.GetComponent<Tameable>();
 
-            // A kill it took part in: 15, and 0.1 a point of the greydwarf's 40 health.
+            // A kill of its own bites in a fight: 15, and 0.1 a point of the greydwarf's 40 health.
             Character greydwarf = Spawn("Greydwarf", wolf.transform.position + new Vector3(0f, 0f, 4f));
-            HitData hit = new HitData { m_attacker = wolf.GetZDOID() };
-            hit.m_damage.m_slash = 1000f;
-            greydwarf.Damage(hit);
+            Assert.True(Until(() => greydwarf == null, 10f));
             Host.Run(0.2f);
             Assert.Equal(19f, zdo.GetFloat(CompanionKeys.Xp), 2);
 
@@ -269,7 +267,6 @@ namespace RiftMagic.Tests
             World.Start();
             Player player = Player.m_localPlayer;
             Vector3 at = new Vector3(5400f, 0f, 0f);
-            Build.Ground(at);
             player.transform.position = at + new Vector3(0f, 0f, -6f);
             Assert.Contains(ZNetScene.instance.GetPrefab(RiftStableBeacon.Prefab),
                 ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);

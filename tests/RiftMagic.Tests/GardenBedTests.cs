@@ -36,7 +36,6 @@ namespace RiftMagic.Tests
 
             Player player = Player.m_localPlayer;
             player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 16);
-            Build.Ground(new Vector3(3000f, 0f, 0f));
             GameObject built = Build.Place("RM_GardenBed_wood", new Vector3(3000f, 3f, -3f), new Vector3(3000f, 0f, 0f), out _);
             Assert.True(Vector3.Distance(new Vector3(3000f, 0f, 0f), built.transform.position) < 0.01f);
             Assert.Equal(0, player.GetInventory().CountItems("$item_wood"));
@@ -47,7 +46,6 @@ namespace RiftMagic.Tests
         public void ASeedIsSownOnABedWithoutCultivatedGroundButNotBesideIt()
         {
             World.Start();
-            Build.Ground(new Vector3(3100f, 0f, 0f));
             Spawn("RM_GardenBed_darkwood", new Vector3(3100f, 0f, 0f));
 
             GameObject sown = Build.Place("sapling_carrot", new Vector3(3100f, 3f, -3f), new Vector3(3101f, 0.17f, 0f), out _);
@@ -63,7 +61,6 @@ namespace RiftMagic.Tests
         public void APlantOnABedGrowsUnderARoofWhileTheSettingAllows()
         {
             World.Start();
-            Build.Ground(new Vector3(3200f, 0f, 0f));
             Spawn("RM_GardenBed_wood", new Vector3(3200f, 0f, 0f));
             Plant onBed = Spawn("sapling_carrot", new Vector3(3198f, 0.17f, 0f)).GetComponent<Plant>();
             Plant beside = Spawn("sapling_carrot", new Vector3(3200f, 0f, 5f)).GetComponent<Plant>();

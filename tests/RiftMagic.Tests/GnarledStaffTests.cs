@@ -11,8 +11,8 @@ using Object = UnityEngine.Object;
 namespace RiftMagic.Tests
 {
     /// <summary>
-    /// A spot of the shared world for one test: firm ground, a player of its own (the local one while
-    /// the test runs) and what the test spawns there, all gone afterwards.
+    /// A spot of the shared world for one test: a player of its own (the local one while the test
+    /// runs) and what the test spawns there, all gone afterwards.
     /// </summary>
     internal sealed class Spot : IDisposable
     {
@@ -26,10 +26,6 @@ namespace RiftMagic.Tests
             World.Start();
             _local = Player.m_localPlayer;
             At = new Vector3(x, 0f, x);
-            GameObject ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
-            ground.transform.position = At + Vector3.down * 0.5f;
-            ground.AddComponent<BoxCollider>().size = new Vector3(80f, 1f, 80f);
-            _made.Add(ground);
             Player = Spawn<Player>("Player", Vector3.zero);
             // Named, so that no companion left by another test takes it for its player.
             Player.SetPlayerID((long)x, "Spot" + x);

@@ -1,3 +1,4 @@
+using System.Linq;
 using RiftMagic.Companion;
 using RiftMagic.Example;
 using UnityEngine;
@@ -114,8 +115,8 @@ namespace RiftMagic.Tests
         [Fact]
         public void ASeaMountSwimsAtItsRideSpeedsAndDoesNotDrown()
         {
-            // Serpent: rideable without stars, ride speeds 8 and 12; a metre under the sea it swims.
-            RiftCompanion pet = Mount("Serpent", new Vector3(7300f, -1f, 0f));
+            // Serpent: rideable without stars, ride speeds 8 and 12; a metre under the sea past the land it swims.
+            RiftCompanion pet = Mount("Serpent", new Vector3(11300f, -1f, 0f));
             Character serpent = pet.GetComponent<Character>();
             Sadle saddle = pet.GetComponent<Tameable>().m_saddle;
             Assert.True(serpent.IsSwimming());
@@ -247,15 +248,39 @@ namespace RiftMagic.Tests
         public void EachSpeciesSpecialIsItsOwnMove(string prefab, float x, float ahead, float damage)
         {
             Vector3 at = new Vector3(x, prefab == "Serpent" ? -1f : 0f, 0f);
-            Mount(prefab, at, stars: 1);
+            RiftCompanion pet = Mount(prefab, at, stars: 1);
             Character foe = Foe(at + Vector3.forward * ahead), far = Foe(at + Vector3.forward * 40f);
             float health = foe.GetHealth();
             Rider.SetLookDir(Vector3.forward);
             Rider.m_maxEitr = Rider.m_eitr = 40f;
-            Controls(secondary: true);
-            Host.Run(1f);
+            // The swing that winds the special up lands too where it reaches; its own damage is kept out of this.
+            var swings = pet.GetComponentsInChildren<Humanoid>().SelectMany(h => h.GetInventory().GetAllItems()).Select(i => (i.m_shared, i.m_shared.m_damages)).ToList();
+            swings.ForEach(s => s.m_shared.m_damages = new HitData.DamageTypes());
+            try
+            {
+                Controls(secondary: true);
+                Host.Run(1f);
+            }
+            finally
+            {
+                swings.ForEach(s => s.m_shared.m_damages = s.m_damages);
+            }
             Assert.Equal(health - damage * 1.75f, foe.GetHealth(), 2);
             Assert.Equal(far.GetMaxHealth(), far.GetHealth());
+        }
+
+        [Fact]
+        public void AnEmpoweredAsksvinSpitsThreeFireballsThatEachFly()
+        {
+            // With two stars its three fireballs leave one mouth, 9 degrees apart: each reaches the foe in its line.
+            Vector3 at = new Vector3(8600f, 0f, 0f);
+            Mount("Asksvin", at, stars: 2);
+            Character[] foes = new[] { -9f, 0f, 9f }.Select(degrees => Foe(at + Quaternion.AngleAxis(degrees, Vector3.up) * Vector3.forward * 20f)).ToArray();
+            Rider.SetLookDir(Vector3.forward);
+            Rider.m_maxEitr = Rider.m_eitr = 40f;
+            Controls(secondary: true);
+            Host.Run(1.5f);
+            Assert.All(foes, foe => Assert.Equal(foe.GetMaxHealth() - 150f * 1.75f, foe.GetHealth(), 2));
         }
 
         [Fact]

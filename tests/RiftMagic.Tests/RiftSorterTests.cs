@@ -6,24 +6,12 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>Building as the player does: terrain to build on, a placement ghost, the camera's aim.</summary>
+    /// <summary>Building as the player does: a placement ghost and the camera's aim.</summary>
     internal static class Build
     {
-        /// <summary>A 32 m square of flat, uncultivated terrain centred on <paramref name="at"/>, its top at y = 0.</summary>
-        internal static void Ground(Vector3 at)
-        {
-            GameObject ground = new GameObject("test_ground") { layer = LayerMask.NameToLayer("terrain") };
-            ground.transform.position = at;
-            ground.AddComponent<Heightmap>();
-            BoxCollider box = ground.AddComponent<BoxCollider>();
-            box.center = new Vector3(0f, -0.5f, 0f);
-            box.size = new Vector3(32f, 1f, 32f);
-        }
-
         /// <summary>The local player builds <paramref name="prefab"/> where the camera at <paramref name="eye"/> aims at <paramref name="target"/>; null when it may not stand there.</summary>
         internal static GameObject Place(string prefab, Vector3 eye, Vector3 target, out Player.PlacementStatus status)
         {
-            GameCamera camera = GameCamera.instance != null ? null : new GameObject("_GameCamera").AddComponent<GameCamera>();
             Player player = Player.m_localPlayer;
             GameObject piece = ZNetScene.instance.GetPrefab(prefab);
             ZNetView.m_forceDisableInit = true;
@@ -39,10 +27,6 @@ namespace RiftMagic.Tests
             status = player.m_placementStatus;
             Object.DestroyImmediate(player.m_placementGhost);
             player.m_placementGhost = null;
-            if (camera != null)
-            {
-                Object.DestroyImmediate(camera.gameObject);
-            }
             return placed ? Piece.s_allPieces.Last(p => Utils.GetPrefabName(p.gameObject) == prefab).gameObject : null;
         }
     }
@@ -88,7 +72,6 @@ namespace RiftMagic.Tests
             {
                 player.GetInventory().AddItem(cost.m_resItem.gameObject, cost.m_amount);
             }
-            Build.Ground(new Vector3(2000f, 0f, 0f));
             Container built = Build.Place("RM_RiftSortingChest", new Vector3(2000f, 3f, -3f), new Vector3(2000f, 0f, 0f), out _).GetComponent<Container>();
             Assert.True(Vector3.Distance(new Vector3(2000f, 0f, 0f), built.transform.position) < 0.01f);
             Assert.Equal(0, player.GetInventory().CountItems("$item_moltencore"));
@@ -179,6 +162,9 @@ namespace RiftMagic.Tests
         {
             World.Start();
             Container sorter = Chest("RM_RiftSortingChest", 2300f);
+            // The player stands before the chest looking at it, the game camera behind him.
+            Player.m_localPlayer.transform.position = new Vector3(2300f, 0f, 6f);
+            Player.m_localPlayer.SetLookDir(-Vector3.forward);
             Host.Run(0.2f);
             Transform eyes = sorter.transform.Find("rift_eyes");
             Transform left = eyes.Find("eyeL");

@@ -72,7 +72,8 @@ namespace RiftMagic.Tests
             for (float t = 0f; t < 20f; t += Host.FrameSeconds)
             {
                 Host.Frame();
-                if (Flat(last, riftling.transform.position) > 2f)
+                // A blink: farther in one frame than it runs (it may land close to where it stood).
+                if (Flat(last, riftling.transform.position) > 0.5f)
                 {
                     blinks.Add(Time.time);
                     Assert.InRange(Flat(player.transform.position, riftling.transform.position), 4.99f, 9.01f);

@@ -193,8 +193,9 @@ namespace RiftMagic.Tests
             Assert.Contains(Host.TakeOutput(), l => l.StartsWith("Rift anchor set:"));
             Assert.True(RiftAnchor.TryGet(staff, out Vector3 anchor));
             Assert.True(Vector3.Distance(aim, anchor) < 0.05f);
+            // Its marker stands on the ground beneath it.
             Assert.Contains(ZNetScene.instance.m_instances.Values, v => v != null && v.GetPrefabName() == RiftAnchorMarker.PrefabName
-                && Vector3.Distance(v.transform.position, anchor) < 0.5f);
+                && Utils.DistanceXZ(v.transform.position, anchor) < 0.5f && Mathf.Abs(v.transform.position.y) < 0.5f);
         }
 
         [Fact]

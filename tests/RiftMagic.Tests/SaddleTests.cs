@@ -17,11 +17,12 @@ namespace RiftMagic.Tests
             World.Start();
             Player.m_localPlayer.transform.position = at + new Vector3(2f, 0f, 0f);
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            Host.Frame();
+            // Tamed before its first frame, so that it never goes for the player beside it.
             if (tame)
             {
                 go.GetComponent<Tameable>().Tame();
             }
+            Host.Frame();
             if (name != null)
             {
                 go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tamedName, name);

@@ -17,7 +17,7 @@ namespace RiftMagic.Tests
         private static Player Angler => Player.m_localPlayer;
 
         /// <summary>
-        /// Open ocean around <paramref name="x"/> (its floor 20 m down), a Karve there with the local player on its deck,
+        /// Open ocean around <paramref name="x"/>, past the edge of the world's land (its floor 20 m down), a Karve there with the local player on its deck,
         /// rested, a fishing rod in his hands and one <paramref name="bait"/> in his bag.
         /// </summary>
         private static Ship Boat(float x, string bait = Pearl)
@@ -130,7 +130,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void AFishCaughtInTheOceanComesUpWithAPearl()
         {
-            Ship ship = Boat(4100f, "FishingBait");
+            Ship ship = Boat(10300f, "FishingBait");
             RiftConfig.PearlFishingChance.Value = 100f;
             FishingFloat cast = Cast();
             Fish fish = Spawn<Fish>("Fish1", cast.transform.position + Vector3.down);
@@ -150,11 +150,11 @@ namespace RiftMagic.Tests
         [Fact]
         public void APearlCastFromABoatDrawsTheNearestSerpentToTakeIt()
         {
-            Ship ship = Boat(4200f);
+            Ship ship = Boat(10400f);
             FishingFloat cast = Cast();
             Fish fish = Spawn<Fish>("Fish1", cast.transform.position + Vector3.down);
-            Character near = Spawn<Character>("Serpent", new Vector3(4200f, -1f, 56f));
-            Character far = Spawn<Character>("Serpent", new Vector3(4200f, -1f, 66f));
+            Character near = Spawn<Character>("Serpent", new Vector3(10400f, -1f, 56f));
+            Character far = Spawn<Character>("Serpent", new Vector3(10400f, -1f, 66f));
             Host.Run(2.5f);
             SerpentLure lure = near.GetComponent<SerpentLure>();
             Assert.NotNull(lure);
@@ -175,7 +175,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void AHookedSerpentThrashesAndRestsOnTheHudAndShrugsOffAHarpoon()
         {
-            SerpentLine line = Hook(4300f, out Character serpent);
+            SerpentLine line = Hook(10500f, out Character serpent);
             FishingFloat cast = line.GetComponent<FishingFloat>();
             float stamina = Angler.m_stamina;
             float health = serpent.GetHealth();
@@ -216,7 +216,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void ReelingAgainstAThrashStrainsTheLineUntilItSnapsAndThePearlShatters()
         {
-            SerpentLine line = Hook(4400f, out Character serpent);
+            SerpentLine line = Hook(10600f, out Character serpent);
             RiftConfig.PearlBreakChance.Value = 100f;
             RunWhileCast(line.GetComponent<FishingFloat>(), 3f, () => true);
             List<string> said = Host.TakeOutput();
@@ -233,7 +233,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void OffTheBoatTheLineTearsAndThePearlComesBack()
         {
-            SerpentLine line = Hook(4500f, out Character serpent);
+            SerpentLine line = Hook(10700f, out Character serpent);
             FishingFloat cast = line.GetComponent<FishingFloat>();
             RiftConfig.PearlBreakChance.Value = 0f;
             Angler.transform.position += Vector3.right * 10f;
@@ -252,7 +252,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void ReelingWhileItRestsTiresItOutAndItIsLandedTamed()
         {
-            SerpentLine line = Hook(4600f, out Character serpent);
+            SerpentLine line = Hook(10800f, out Character serpent);
             SerpentLure lure = serpent.GetComponent<SerpentLure>();
             RiftConfig.SerpentFightDifficulty.Value = 0.1f;
             RunWhileCast(line.GetComponent<FishingFloat>(), 20f, () => !lure.Thrashing);
@@ -265,7 +265,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void AThrashingSerpentTowsTheShipPastTheHelmAndLetsItRightItself()
         {
-            SerpentLine line = Hook(4700f, out Character serpent);
+            SerpentLine line = Hook(10900f, out Character serpent);
             Ship ship = Angler.GetStandingOnShip();
             Assert.True(ship.GetComponentInChildren<ShipControlls>().Interact(Angler, false, false));
             Controls(move: Vector3.right);
@@ -310,7 +310,7 @@ namespace RiftMagic.Tests
         [Fact]
         public void HarpooningYourOwnBoundSerpentPutsYouInItsSaddle()
         {
-            Vector3 at = new Vector3(4900f, -1f, 0f);
+            Vector3 at = new Vector3(11100f, -1f, 0f);
             RiftCompanion pet = SaddleTests.BindCompanion("Serpent", at);
             Sadle saddle = pet.GetComponent<Tameable>().m_saddle;
             Angler.transform.position = at + new Vector3(0f, 1f, -12f);

@@ -60,6 +60,7 @@ namespace RiftMagic.Tests
 
             Assert.Contains("Kori the Riftwolf is pulled through the rift to your side.", Wear(ring));
             Assert.True(Vector3.Distance(wolf.transform.position, player.transform.position) < 5f);
+            Assert.Equal(0f, wolf.transform.position.y, 2);
             Assert.Equal(player.gameObject, wolf.GetComponent<MonsterAI>().GetFollowTarget());
             Assert.True(Vector3.Distance(boar.transform.position, RiftCompanion.HomeOf(player)) < 1f);
             Assert.Equal("", boar.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_follow));

@@ -1,9 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RiftMagic.Example;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("RiftMagic.Tests.ByName", "RiftMagic.Tests")]
 
 namespace RiftMagic.Tests
 {
@@ -33,6 +36,8 @@ namespace RiftMagic.Tests
                     Log.Add(level + ": " + text);
                 }
             };
+            // Seeded once, so the random numbers and ids are the same on every run.
+            UnityEngine.Random.InitState(1);
             Host.Start(Root);
         }
 
@@ -43,6 +48,18 @@ namespace RiftMagic.Tests
             {
                 return Log.GetRange(mark, Log.Count - mark);
             }
+        }
+    }
+
+    /// <summary>
+    /// The test classes in the order of their names (xunit's own order is new each run), so every
+    /// run meets the shared world the same way.
+    /// </summary>
+    public class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName, System.StringComparer.Ordinal);
         }
     }
 }
