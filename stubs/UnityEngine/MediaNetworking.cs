@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.dll): AsyncOperation and UnityWebRequest, which sends real HTTP with HttpClient (file:// is read from disk; audio is not decoded).
+// Stand-in for the Unity engine (UnityEngine.dll): AsyncOperation and UnityWebRequest, which sends real HTTP with HttpClient and waits for the answer (file:// is read from disk; audio is not decoded).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -112,7 +112,8 @@ namespace UnityEngine.Networking
                 throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be sent again.");
             }
             m_operation = new UnityWebRequestAsyncOperation { webRequest = this };
-            Task.Run(Run);
+            // Sent and answered before it returns, so that the frames a request spans are the same on every run.
+            Run().GetAwaiter().GetResult();
             return m_operation;
         }
 

@@ -339,6 +339,8 @@ namespace RiftMagic.Tests
             map.m_mode = Minimap.MapMode.Large;
             try
             {
+                // The pins of companions released before (by other tests) go first.
+                Assert.True(Until(() => !map.m_pins.Any(p => p.m_name == "Kori"), 10.5f));
                 RiftCompanion pet = SaddleTests.BindCompanion("Wolf", new Vector3(5520f, 0f, 0f));
                 Assert.True(Until(() => map.m_pins.Any(p => p.m_name == "Kori"), 10.5f));
                 Minimap.PinData pin = map.m_pins.Single(p => p.m_name == "Kori");

@@ -11,16 +11,20 @@ namespace RiftMagic.Tests
     {
         public void Dispose() => ReleaseAll();
 
-        /// <summary>A creature of <paramref name="prefab"/> at <paramref name="at"/>, tamed and named unless told not, the player moved beside it.</summary>
+        /// <summary>A creature of <paramref name="prefab"/> at <paramref name="at"/>, tamed (else asleep) and named unless told not, the player moved beside it.</summary>
         internal static Character SpawnTame(string prefab, Vector3 at, bool tame = true, string name = "Kori")
         {
             World.Start();
             Player.m_localPlayer.transform.position = at + new Vector3(2f, 0f, 0f);
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            // Tamed before its first frame, so that it never goes for the player beside it.
+            // Tamed before its first frame, or else asleep, so that it never goes for the player beside it.
             if (tame)
             {
                 go.GetComponent<Tameable>().Tame();
+            }
+            else
+            {
+                go.GetComponent<MonsterAI>().m_sleeping = true;
             }
             Host.Frame();
             if (name != null)

@@ -54,6 +54,7 @@ namespace RiftMagic.Tests
             Character seal = SaddleTests.SpawnTame("Seal", new Vector3(9600f, 0f, 0f), tame: false, name: null);
             Tameable tameable = seal.GetComponent<Tameable>();
             Assert.Equal("", tameable.GetHoverText());
+            seal.GetComponent<MonsterAI>().m_sleeping = false;
             Host.Run(1f);
             Assert.True(Vector3.Distance(seal.transform.position, Rider.transform.position) > 4f, "the seal runs from the player 2 m away");
             tameable.Tame();
