@@ -128,6 +128,7 @@ namespace RiftMagic.Tests
             int mark = World.Log.Count;
             SaddleTests.ReleaseAll();
             Player.m_localPlayer.transform.position = new Vector3(9460f, 0f, 0f);
+            Host.Frame();
             Terminal.m_cheat = false;
             Host.TakeOutput();
             Host.Type("rift_bones");
