@@ -61,11 +61,9 @@ namespace UnityEngine.Networking
 
         public string m_error;
 
-        public volatile bool m_done;
+        public bool m_done;
 
         public UnityWebRequestAsyncOperation m_operation;
-
-        public CancellationTokenSource m_cancel = new CancellationTokenSource();
 
         public UnityWebRequest(string url, string method)
         {
@@ -129,7 +127,7 @@ namespace UnityEngine.Networking
                 }
                 else
                 {
-                    using var cancel = CancellationTokenSource.CreateLinkedTokenSource(m_cancel.Token);
+                    using var cancel = new CancellationTokenSource();
                     if (timeout > 0)
                     {
                         cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
@@ -169,7 +167,7 @@ namespace UnityEngine.Networking
             }
             catch (OperationCanceledException)
             {
-                m_error = m_cancel.IsCancellationRequested ? "Request aborted" : "Request timeout";
+                m_error = "Request timeout";
                 m_result = Result.ConnectionError;
             }
             catch (Exception e)
@@ -183,13 +181,9 @@ namespace UnityEngine.Networking
             }
         }
 
-        /// <summary>Aborts the request if it is still going.</summary>
+        /// <summary>Nothing is left to abort: the request was answered before SendWebRequest returned.</summary>
         public void Dispose()
         {
-            if (!m_done)
-            {
-                m_cancel.Cancel();
-            }
         }
     }
 
