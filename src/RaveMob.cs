@@ -103,6 +103,9 @@ namespace RiftMagic.Companion.Rave
         /// <summary>Beats in a wander block.</summary>
         private const float WanderBeats = 8f;
         private bool _desync;
+
+        /// <summary>The clip that was playing when the emote changed; the jump waits for another.</summary>
+        private int _desyncFrom;
         private string _heldEmote;
         private const int EmoteBeats = 8;
         private Light[] _lanterns;
@@ -208,6 +211,14 @@ namespace RiftMagic.Companion.Rave
         {
             if (_ai != null) All.Remove(_ai);
             Dancers.Remove(_character);
+
+            // The copies of meshes and materials made for this mob go with it.
+            if (_eyeMeshes != null) foreach (Mesh mesh in _eyeMeshes) Destroy(mesh);
+            foreach (MeshFilter stick in GetComponentsInChildren<MeshFilter>(true))
+                if (stick.name.StartsWith("RM_glowstick")) Destroy(stick.sharedMesh);
+            if (_babyRenderers == null) return;
+            foreach (Renderer r in _babyRenderers)
+                if (r != null) foreach (Material m in r.sharedMaterials) Destroy(m);
         }
 
         private Transform Body => _animator != null ? _animator.transform : transform;
@@ -462,6 +473,7 @@ namespace RiftMagic.Companion.Rave
                         _currentEmote = next;
                         _atLeast = SpeedOf(next);
                         Emote(next);
+                        _desyncFrom = _stateHash;
                         _stateHash = 0; // so the new animation's length is read as its natural one
                         _desync = next != "dance"; // off the shared beat, like Greydwarves
                     }
@@ -639,12 +651,12 @@ namespace RiftMagic.Companion.Rave
             if (_role == RaveRole.Greydwarf && !_offset && state.length > 0.1f && Time.time > _startedAt + 0.5f)
             {
                 _offset = true;
-                _animator.Play(state.fullPathHash, 0, Mathf.Repeat(_seed * 0.618f, 1f));
+                _animator.Play(state.fullPathHash, 0, Mathf.Repeat((float)(_seed * 0.618 % 1), 1f));
             }
 
             // A restarted emote starts at the same place of its clip for everyone, so
             // once the new clip is actually playing, drop it somewhere random in.
-            if (_desync && state.fullPathHash != _stateHash && state.length > 0.1f && !_animator.IsInTransition(0))
+            if (_desync && state.fullPathHash != _desyncFrom && state.length > 0.1f && !_animator.IsInTransition(0))
             {
                 _desync = false;
                 _animator.Play(state.fullPathHash, 0, (float)_rng.NextDouble());
@@ -706,7 +718,7 @@ namespace RiftMagic.Companion.Rave
                 {
                     // A circle each around the centre, with the radius swaying.
                     float angle = _slot * Mathf.PI * 2f / 15f + s * 0.9f;
-                    float radius = Mathf.Lerp(4.5f, 11.5f, Mathf.Repeat(_seed * 0.618f, 1f)) + 1.5f * Mathf.Sin(s * 1.3f + _slot);
+                    float radius = Mathf.Lerp(4.5f, 11.5f, Mathf.Repeat((float)(_seed * 0.618 % 1), 1f)) + 1.5f * Mathf.Sin(s * 1.3f + _slot);
                     Head(_centre + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * radius, true);
                     return;
                 }

@@ -379,7 +379,7 @@ namespace RiftMagic.Companion
                     return;
                 }
                 if (op.Equals("next", StringComparison.OrdinalIgnoreCase)) { _index = (_index + 1) % bones.Count; }
-                else if (op.Equals("prev", StringComparison.OrdinalIgnoreCase)) { _index = (_index - 1 + bones.Count) % bones.Count; }
+                else if (op.Equals("prev", StringComparison.OrdinalIgnoreCase)) { _index = (Math.Max(_index, 0) - 1 + bones.Count) % bones.Count; }
                 else if (int.TryParse(op, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number)) { _index = Mathf.Clamp(number - 1, 0, bones.Count - 1); }
                 else
                 {

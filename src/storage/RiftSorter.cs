@@ -70,12 +70,14 @@ namespace RiftMagic.Storage
                 return;
             }
 
-            Beat();
-
+            // Only an owner that sorts beats: one with no player (a dedicated server) stays silent,
+            // so that a client takes the chest over.
             if (Player.m_localPlayer == null)
             {
                 return;
             }
+            Beat();
+
             if (inventory.NrOfItems() == 0)
             {
                 return;

@@ -488,6 +488,7 @@ public class Pickable : MonoBehaviour
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public DropTable m_extraDrops = new DropTable();
+    public bool m_picked;
 }
 
 public class TreeBase : MonoBehaviour

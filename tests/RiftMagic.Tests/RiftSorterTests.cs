@@ -158,6 +158,34 @@ namespace RiftMagic.Tests
         }
 
         [Fact]
+        public void AnOwnerWithNoPlayerLeavesItsSorterToAClient()
+        {
+            World.Start();
+            Player player = Player.m_localPlayer;
+            Container sorter = Chest("RM_RiftSortingChest", 2250f);
+            Container wood = Chest("piece_chest", 2252f);
+            Put(wood, "Wood", 1);
+            Put(sorter, "Wood", 4);
+            // A dedicated server owns the chest: it has no player, so it does not sort.
+            Player.m_localPlayer = null;
+            try
+            {
+                Host.Run(3f);
+            }
+            finally
+            {
+                Player.m_localPlayer = player;
+            }
+            Assert.Equal(4, Count(sorter, "Wood"));
+
+            // A client beside it finds the owner silent and sorts it at once.
+            sorter.m_nview.GetZDO().SetOwner(424242L);
+            Host.Run(1f);
+            Assert.True(sorter.m_nview.IsOwner());
+            Assert.Equal(5, Count(wood, "Wood"));
+        }
+
+        [Fact]
         public void EyesAndSeamFollowTheLidAndTheSettings()
         {
             World.Start();

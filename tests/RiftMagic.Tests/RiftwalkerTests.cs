@@ -6,6 +6,7 @@ using RiftMagic.Config;
 using RiftMagic.Example;
 using RiftMagic.Harvest;
 using RiftMagic.Items;
+using RiftMagic.Net;
 using RiftMagic.Spells;
 using UnityEngine;
 using Xunit;
@@ -292,6 +293,11 @@ namespace RiftMagic.Tests
             bush.m_itemPrefab = berry;
             bush.m_amount = 3;
             bush.m_extraDrops = Table(seed, 1);
+            // One picked already, waiting to regrow: nothing to give, so it is left standing.
+            GameObject pickedBerry = ItemPrefab("RmYieldPickedBerry");
+            Pickable picked = Thing("RmYieldPickedBush", c, "piece", typeof(Pickable)).GetComponent<Pickable>();
+            picked.m_itemPrefab = pickedBerry;
+            picked.m_picked = true;
             Thing("RmYieldFence", c, "piece", typeof(Piece)).GetComponent<Piece>().m_resources =
                 new[] { new Piece.Requirement { m_resItem = nails.GetComponent<ItemDrop>(), m_amount = 4 } };
             ItemDrop loose = Thing("RmYieldLoose", c, "item", typeof(ItemDrop)).GetComponent<ItemDrop>();
@@ -316,8 +322,10 @@ namespace RiftMagic.Tests
             Assert.Contains(manifest.Rich, r => r.PrefabHash == "RmYieldStone".GetStableHashCode() && r.Data.m_stack == 5);
             Assert.Contains(manifest.Rich, r => r.PrefabHash == "RmYieldCoin".GetStableHashCode() && r.Data.m_stack == 7);
             Assert.Equal(9, manifest.SourceCount);
-            Assert.True(blank != null);
+            Assert.Equal(0, Bulk(manifest, pickedBerry));
+            Assert.True(blank != null && picked != null);
             Object.Destroy(blank);
+            Object.Destroy(picked.gameObject);
         }
 
         [Fact]
@@ -364,6 +372,26 @@ namespace RiftMagic.Tests
             Host.Run(3.5f);
             Assert.Equal(3, DroppedNear(anchor + Vector3.up, "SurtlingCore"));
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void DeliveriesHeldAcrossARestartAreEachDeliveredOnce()
+        {
+            Ready(-1450f);
+            Vector3 first = new Vector3(-4400f, 0f, 4400f), second = first + Vector3.right * 20f;
+            HarvestManifest Cores(int n)
+            {
+                HarvestManifest manifest = new HarvestManifest();
+                manifest.AddBulk(ZNetScene.instance.GetPrefab("SurtlingCore"), n);
+                return manifest;
+            }
+            RiftNetwork.RequestDelivery(Cores(3), first);
+            // The plug-in unloads, as when the game restarts; another harvest is held before the queue is read again.
+            RiftDelivery.Reset();
+            RiftNetwork.RequestDelivery(Cores(2), second);
+            Teleport(_player, first - Vector3.forward * 10f);
+            Host.Run(3.5f);
+            Assert.Equal((3, 2), (DroppedNear(first + Vector3.up, "SurtlingCore"), DroppedNear(second + Vector3.up, "SurtlingCore")));
         }
 
         [Fact]

@@ -228,6 +228,21 @@ namespace RiftMagic.Tests
         }
 
         [Fact]
+        public void TheGlowingEyesStayOnTheHeadAsItMoves()
+        {
+            RiftCompanion pet = BindCompanion("Wolf", new Vector3(900f, 0f, 0f));
+            Transform eye = pet.GetComponentInChildren<CompanionEyes>().transform.Find("eyeL");
+            Transform head = CompanionRig.FindHead(pet.transform);
+            Host.Frame();
+            Vector3 onHead = eye.position - head.position;
+
+            // A nod of the animation lifts the head; the eyes go with it and no further.
+            head.position += Vector3.up * 0.3f;
+            Host.Frame();
+            Assert.True(Vector3.Distance(head.position + onHead, eye.position) < 0.05f, "the eye is " + (eye.position - head.position - onHead) + " off its spot");
+        }
+
+        [Fact]
         public void ShippedSpeciesNumbersShapeTheCompanion()
         {
             // src/companion_defaults.json: Boar Size 2, EyeSize 0.08, SaddleScale 0.8.
@@ -236,7 +251,7 @@ namespace RiftMagic.Tests
             Assert.Equal("Rift Tusker", species.TitleText);
             Assert.Equal(2f, boar.transform.localScale.x, 3);
             Host.Frame();
-            Assert.Equal(0.08f * 11f * 2f, boar.GetComponentInChildren<CompanionEyes>().GetComponent<Light>().range, 3);
+            Assert.Equal(0.08f * 11f * 2f, boar.GetComponentInChildren<CompanionEyes>().GetComponentInChildren<Light>().range, 3);
 
             // The saddle fit follows the entry: twice the SaddleScale, twice the saddle.
             Transform saddle = boar.GetComponent<Tameable>().m_saddle.transform;

@@ -149,6 +149,12 @@ namespace RiftMagic.Tests
             Assert.True(witch.IsFlying() && witch.transform.position.y > 5f, "the Witches fly above");
             Assert.True(jotun.GetBool("emote_dance"), "the Jotuns dance");
 
+            // The Elakings circle the seal, each at a distance of its own.
+            Host.Run(4f);
+            float[] rings = crowd.Where(m => RaveCrowd.RoleOf(m.GetComponent<ZNetView>()) == RaveRole.Elaking)
+                .Select(m => Vector3.Distance(new Vector3(m.transform.position.x, 0f, m.transform.position.z), at)).ToArray();
+            Assert.True(rings.Max() - rings.Min() > 4f, "the Elakings circle at " + string.Join(", ", rings.Select(r => r.ToString("0.0"))));
+
             // A player dancing on the floor is lifted and spun with the beat, and put back when they stop.
             ZDO me = Rider.m_nview.GetZDO();
             me.Set(ZDOVars.s_emote, "dance");

@@ -193,7 +193,7 @@ namespace RiftMagic.Companion.Rave
                 var la = stick.AddComponent<Light>();
                 la.type = LightType.Point;
                 la.color = colour;
-                la.range = 5f / c;
+                la.range = 5f * scale;
                 la.intensity = 2.4f;
                 la.shadows = LightShadows.None;
             }

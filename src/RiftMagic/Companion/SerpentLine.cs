@@ -325,7 +325,7 @@ namespace RiftMagic.Companion
 
             KeepOwnership();
             float skill = owner.GetSkillFactor(Skills.SkillType.Fishing);
-            owner.UseStamina(Mathf.Lerp(HookedStaminaPerSec, StrainRelief, skill) * dt);
+            owner.UseStamina(Mathf.Lerp(HookedStaminaPerSec, HookedStaminaPerSec * float_.m_pullStaminaUseMaxSkillMultiplier, skill) * dt);
             if (!owner.HaveStamina(0f))
             {
                 Lose(owner, "$msg_fishing_lost");

@@ -113,14 +113,15 @@ internal static class YieldResolver
         if (drops != null)
         {
             float multiplier = Mathf.Max(1f, RiftConfig.RiftCreatureDropMultiplier.Value);
-            foreach (KeyValuePair<GameObject, int> drop in drops.GenerateDropList())
+            List<KeyValuePair<GameObject, int>> dropped = drops.GenerateDropList();
+            foreach (KeyValuePair<GameObject, int> drop in dropped)
                 manifest.AddBulk(drop.Key, Mathf.CeilToInt(drop.Value * multiplier));
 
             if (RiftConfig.RiftGuaranteeTrophy.Value && drops.m_drops != null)
             {
                 CharacterDrop.Drop trophy = drops.m_drops.FirstOrDefault(d =>
                     d.m_prefab != null && Utils.GetPrefabName(d.m_prefab).StartsWith("Trophy", System.StringComparison.OrdinalIgnoreCase));
-                if (trophy != null)
+                if (trophy != null && !dropped.Any(d => d.Key == trophy.m_prefab))
                     manifest.AddBulk(trophy.m_prefab, 1);
             }
         }
@@ -223,7 +224,7 @@ internal static class YieldResolver
         }
 
         Pickable pickable = go.GetComponent<Pickable>();
-        if (pickable != null)
+        if (pickable != null && !pickable.m_picked)
         {
             if (pickable.m_itemPrefab != null)
                 manifest.AddBulk(pickable.m_itemPrefab, Mathf.Max(1, pickable.m_amount));

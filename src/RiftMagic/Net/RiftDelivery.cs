@@ -44,6 +44,7 @@ namespace RiftMagic.Net
 
             Jotunn.Logger.LogInfo(
                 $"Rift destination {destination} is not loaded; holding {manifest.TotalItems()} items until it is.");
+            EnsureLoaded();
             Queue.Add(new Pending { Destination = destination, Manifest = manifest });
             Save();
         }

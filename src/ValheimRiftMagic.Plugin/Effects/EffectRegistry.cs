@@ -209,6 +209,7 @@ namespace RiftMagic.Effects
 
             int ticks = Mathf.Max(1, (int)(m_ttl / m_healInterval));
             m_healPerTick = m_healLeft / ticks;
+            m_timer = m_healInterval;
             ResetTime();
         }
 

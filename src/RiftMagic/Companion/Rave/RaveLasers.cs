@@ -184,7 +184,7 @@ namespace RiftMagic.Companion.Rave
                 case 7: // figure-eight pulse at the seal
                 {
                     float fig = (beats / 2f + j * 0.5f) * Mathf.PI * 2f;
-                    return Quaternion.Euler(-(RaveLasers.Radius + 14f * Mathf.Sin(fig)), baseYaw + 14f * Mathf.Cos(fig), 0f) * Vector3.forward;
+                    return Quaternion.Euler(-(Mathf.Atan2(centre.y - origin.y, Radius) * Mathf.Rad2Deg + 14f * Mathf.Sin(fig)), baseYaw + 14f * Mathf.Cos(fig), 0f) * Vector3.forward;
                 }
                 default: // search-light flash: out to open sky and back
                 {
