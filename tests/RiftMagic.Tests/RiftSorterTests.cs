@@ -178,7 +178,7 @@ namespace RiftMagic.Tests
             }
             Assert.Equal(4, Count(sorter, "Wood"));
 
-            // A client beside it finds the owner silent and sorts it at once.
+            // The chest handed to another peer: this client finds that owner silent and sorts it at once.
             sorter.m_nview.GetZDO().SetOwner(424242L);
             Host.Run(1f);
             Assert.True(sorter.m_nview.IsOwner());
