@@ -68,19 +68,19 @@ internal static class SealMount
 
         seal.AddComponent<SealRave>();
 
-        seal.AddComponent<RiftMagic.Companion.Rave.RaveShow>();
+        seal.AddComponent<RaveShow>();
 
         // Tame once, and it stays tame: the taming time never runs out.
-        Tameable seal_tameable = seal.AddComponent<Tameable>();
-        seal_tameable.m_commandable = true;
-        seal_tameable.m_tamingTime = float.MaxValue;
+        Tameable tameable = seal.AddComponent<Tameable>();
+        tameable.m_commandable = true;
+        tameable.m_tamingTime = float.MaxValue;
 
-        Tameable serpent_tameable = scene.GetPrefab(EffectSource)?.GetComponent<Tameable>();
-        if (serpent_tameable != null)
+        Tameable wolfTameable = scene.GetPrefab(EffectSource)?.GetComponent<Tameable>();
+        if (wolfTameable != null)
         {
-            seal_tameable.m_petEffect = SerpentTaming.VisualsOnly(serpent_tameable.m_petEffect);
-            seal_tameable.m_tamedEffect = SerpentTaming.VisualsOnly(serpent_tameable.m_tamedEffect);
-            seal_tameable.m_sootheEffect = SerpentTaming.VisualsOnly(serpent_tameable.m_sootheEffect);
+            tameable.m_petEffect = SerpentTaming.VisualsOnly(wolfTameable.m_petEffect);
+            tameable.m_tamedEffect = SerpentTaming.VisualsOnly(wolfTameable.m_tamedEffect);
+            tameable.m_sootheEffect = SerpentTaming.VisualsOnly(wolfTameable.m_sootheEffect);
         }
 
         Jotunn.Logger.LogInfo("Seals can now wear a Rift Saddle.");
@@ -173,7 +173,7 @@ internal static class SealMount
         private static void Postfix(MonsterAI __instance, float dt, bool __result)
         {
             if (!__result) return;
-            if (SealMount.WildSeal.All.Count == 0 || !SealMount.WildSeal.All.Contains(__instance)) return;
+            if (WildSeal.All.Count == 0 || !WildSeal.All.Contains(__instance)) return;
 
             Character target = __instance.m_targetCreature;
             if (target == null || __instance.m_character == null || __instance.m_character.IsTamed()) return;
@@ -210,7 +210,7 @@ internal static class SealMount
     {
         private static bool Prefix(Tameable __instance, ref string __result)
         {
-            if (!SealMount.IsSeal(__instance) || __instance.IsTamed()) return true;
+            if (!IsSeal(__instance) || __instance.IsTamed()) return true;
             __result = "";
             return false;
         }
@@ -221,7 +221,7 @@ internal static class SealMount
     {
         private static bool Prefix(Tameable __instance, ref string __result)
         {
-            if (!SealMount.IsSeal(__instance) || !__instance.IsTamed()) return true;
+            if (!IsSeal(__instance) || !__instance.IsTamed()) return true;
 
             // A tamed seal is always happy.
             __result = "$hud_tamehappy";
@@ -240,7 +240,7 @@ internal static class SealMount
     {
         private static void Prefix(Sadle __instance, ref Vector3 moveDir, ref Vector3 lookDir, ref bool run)
         {
-            if (__instance.m_character == null || !SealMount.IsSeal(__instance.m_character)) return;
+            if (__instance.m_character == null || !IsSeal(__instance.m_character)) return;
 
             SealRave rave = SealRave.Of(__instance.m_character);
             if (rave != null && rave.Frozen)

@@ -131,7 +131,7 @@ internal class SealRave : MonoBehaviour
 
         // A reset that missed its mark (everyone left) must not leave the seal
         // one ring away from the stage for ever.
-        if (now - zdo.GetLong(StepTimeKey, 0L) > ResetSeconds * 10000000L)
+        if (now - zdo.GetLong(StepTimeKey, 0L) > ResetSeconds * TimeSpan.TicksPerSecond)
         {
             step = 0;
         }
@@ -226,7 +226,7 @@ internal class SealRave : MonoBehaviour
                 if (_nview.IsOwner())
                 {
                     double t = RaveBeat.Now;
-                    RaveCrowd.SpawnBabies(transform.position, t, t + ResetSeconds + ShowRange + 10.0);
+                    RaveCrowd.SpawnBabies(transform.position, t, t + ResetSeconds + RaveShow.Seconds + RaveMob.OutroSeconds);
                 }
                 break;
 
@@ -239,10 +239,10 @@ internal class SealRave : MonoBehaviour
                     // the seal carries on.
                     local.StopDoodadControl();
                 }
-                Party(now, ShowRange);
+                Party(now, RaveShow.Seconds);
                 if (near)
                 {
-                    PlayMusic(ShowRange);
+                    PlayMusic(RaveShow.Seconds);
                 }
                 if (GetComponent<RaveShow>() is { } rave)
                 {
@@ -590,7 +590,7 @@ internal class SealRave : MonoBehaviour
             {
                 // The same hue cycle the rainbow uses, dimmed for white light, so
                 // the seal and the stage agree on what colour it is.
-                Color hue = Color.HSVToRGB(Mathf.Repeat(now * RiftMagic.Companion.SealRave.RainbowHz * 0.5f, 1f),
+                Color hue = Color.HSVToRGB(Mathf.Repeat(now * RainbowHz * 0.5f, 1f),
                     0.35f, 1f);
 
                 _spot.intensity = 7f * _dark;
@@ -717,10 +717,10 @@ internal class SealRave : MonoBehaviour
             if (seal == null || !seal.Frozen || seal._faceDir.sqrMagnitude < 0.01f) return;
 
             Quaternion want = Quaternion.LookRotation(seal._faceDir, Vector3.up);
-            Quaternion now = Quaternion.RotateTowards(__instance.transform.rotation, want,
+            Quaternion turned = Quaternion.RotateTowards(__instance.transform.rotation, want,
                 TurnDegreesPerSecond * dt);
-            __instance.transform.rotation = now;
-            __instance.SetLookDir(now * Vector3.forward);
+            __instance.transform.rotation = turned;
+            __instance.SetLookDir(turned * Vector3.forward);
         }
     }
 

@@ -160,12 +160,12 @@ namespace RiftMagic.Companion.Rave
         {
             // A child must cancel the parent bone's scale so the stick has the same world
             // size on every body.
-            float c = Mathf.Max(0.0001f, hand.lossyScale.x) / scale;
+            float boneScale = Mathf.Max(0.0001f, hand.lossyScale.x) / scale;
             var stick = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             stick.name = "RM_glowstick";
             UnityEngine.Object.Destroy(stick.GetComponent<Collider>());
             stick.transform.SetParent(hand, false);
-            stick.transform.localScale = new Vector3(0.05f, 0.14f, 0.05f) / c;
+            stick.transform.localScale = new Vector3(0.05f, 0.14f, 0.05f) / boneScale;
             stick.transform.localPosition = Vector3.zero;
             stick.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
 
@@ -180,7 +180,7 @@ namespace RiftMagic.Companion.Rave
             bubble.name = "RM_glowstick_halo";
             UnityEngine.Object.Destroy(bubble.GetComponent<Collider>());
             bubble.transform.SetParent(hand, false);
-            bubble.transform.localScale = Vector3.one * (0.75f / c);
+            bubble.transform.localScale = Vector3.one * (0.75f / boneScale);
             var hr = bubble.GetComponent<MeshRenderer>();
             hr.sharedMaterial = Halo;
             hr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -190,12 +190,12 @@ namespace RiftMagic.Companion.Rave
             if (lit)
             {
                 // Only a lit stick carries a real light.
-                var la = stick.AddComponent<Light>();
-                la.type = LightType.Point;
-                la.color = colour;
-                la.range = 5f * scale;
-                la.intensity = 2.4f;
-                la.shadows = LightShadows.None;
+                var light = stick.AddComponent<Light>();
+                light.type = LightType.Point;
+                light.color = colour;
+                light.range = 5f * scale;
+                light.intensity = 2.4f;
+                light.shadows = LightShadows.None;
             }
 
             return stick;
@@ -234,7 +234,7 @@ namespace RiftMagic.Companion.Rave
         {
             var verts = new List<Vector3>();
             var tris = new List<int>();
-            int rings = ConeSides + 1;
+            int ringVertices = ConeSides + 1;
 
             foreach (float r in ConeRings)
             {
@@ -249,7 +249,7 @@ namespace RiftMagic.Companion.Rave
             {
                 for (int i = 0; i < ConeSides; i++)
                 {
-                    int a = ring * rings + i, b = a + 1, c = a + rings, d = c + 1;
+                    int a = ring * ringVertices + i, b = a + 1, c = a + ringVertices, d = c + 1;
                     tris.Add(a); tris.Add(c); tris.Add(b);
                     tris.Add(b); tris.Add(c); tris.Add(d);
                     tris.Add(a); tris.Add(b); tris.Add(c);

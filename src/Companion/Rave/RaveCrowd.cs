@@ -72,20 +72,20 @@ namespace RiftMagic.Companion.Rave
         internal static void Spawn(Vector3 centre, double start, double end)
         {
             if (ZNetScene.instance == null) { return; }
-            int magic = 0;
+            int spawned = 0;
             for (int i = 0; i < Greydwarfs; i++)
             {
                 float a = UnityEngine.Random.value * Mathf.PI * 2f;
                 float r = UnityEngine.Random.Range(GreydwarfNear, GreydwarfFar);
                 if (One("Greydwarf", RaveRole.Greydwarf, i, centre,
-                        centre + Flat(a, r), start, end)) { magic++; }
+                        centre + Flat(a, r), start, end)) { spawned++; }
             }
             for (int i = 0; i < Jotuns; i++)
             {
                 float a = UnityEngine.Random.value * Mathf.PI * 2f;
                 float r = UnityEngine.Random.Range(JotunNear, JotunFar);
                 if (One("JotunWarrior", RaveRole.JotunDance, i, centre,
-                        centre + Flat(a, r), start, end)) { magic++; }
+                        centre + Flat(a, r), start, end)) { spawned++; }
             }
             for (int i = 0; i < Elakings; i++)
             {
@@ -93,14 +93,14 @@ namespace RiftMagic.Companion.Rave
                 RaveRole dance = i % 3 == 0 ? RaveRole.ElakingFrog : RaveRole.ElakingHead;
                 if (One("Elaking", dance, i, centre,
                         centre + Flat(a, UnityEngine.Random.Range(ElakingNear, ElakingFar)),
-                        start, end)) { magic++; }
+                        start, end)) { spawned++; }
             }
-            float t = UnityEngine.Random.value * Mathf.PI * 2f;
+            float first = UnityEngine.Random.value * Mathf.PI * 2f;
             for (int i = 0; i < Gammeltrolls; i++)
             {
-                float a = t + i * Mathf.PI * 2f / Gammeltrolls;
+                float a = first + i * Mathf.PI * 2f / Gammeltrolls;
                 if (One("TrollFrost", RaveRole.Gammeltroll, i, centre,
-                        centre + Flat(a, GammeltrollDistance), start, end)) { magic++; }
+                        centre + Flat(a, GammeltrollDistance), start, end)) { spawned++; }
             }
             // The Witches float ten metres above the centre rather than coming
             // down to the ground.
@@ -108,9 +108,9 @@ namespace RiftMagic.Companion.Rave
             {
                 float a = i * Mathf.PI * 2f / Witches;
                 if (One("JotunWitch", RaveRole.Witch, i, centre,
-                        centre + Flat(a, 10f) + Vector3.up * 10f, start, end)) { magic++; }
+                        centre + Flat(a, 10f) + Vector3.up * 10f, start, end)) { spawned++; }
             }
-            Logger.LogInfo($"The crowd has arrived ({magic}).");
+            Logger.LogInfo($"The crowd has arrived ({spawned}).");
         }
 
         private static Vector3 Flat(float angle, float radius) =>

@@ -111,10 +111,10 @@ namespace RiftMagic.Companion.Rave
                 d = new Dancer { Visual = visual, Rotation = visual.localRotation, Position = visual.localPosition };
                 d.Overlay = new Material(RaveBeat.Glow) { name = "RM rave dancer" };
 
-                var out0 = player.transform.position - _centre;
-                out0.y = 0f;
-                d.LapRadius = Mathf.Clamp(out0.magnitude, LapNear, LapFar);
-                d.LapStart = Mathf.Atan2(out0.z, out0.x);
+                var outward = player.transform.position - _centre;
+                outward.y = 0f;
+                d.LapRadius = Mathf.Clamp(outward.magnitude, LapNear, LapFar);
+                d.LapStart = Mathf.Atan2(outward.z, outward.x);
                 d.LapBeat = beats;
 
                 _dancers[player] = d;

@@ -89,7 +89,7 @@ namespace RiftMagic.Companion.Rave
         private string _currentEmote;
 
         /// <summary>Whether this Greydwarf has been dropped into its clip at a point of its own yet.</summary>
-        private bool _offset;
+        private bool _droppedIntoClip;
         private int _seed;
         private float _startedAt;
 
@@ -458,9 +458,9 @@ namespace RiftMagic.Companion.Rave
 
             // ---- The repeated dance ----
             //
-            // Krigen don't sit on one emote for the whole song: every few beats a block
+            // These roles don't sit on one emote for the whole song: every few beats a block
             // ends and a new emote may be picked, the dance most often.
-            if (IsKrigen && beats >= _emoteDelay)
+            if (SwitchesEmotes && beats >= _emoteDelay)
             {
                 int block = Mathf.FloorToInt((beats + _emotePhase) / _emoteBeats);
                 if (block != _emoteBlock)
@@ -556,7 +556,7 @@ namespace RiftMagic.Companion.Rave
 
             // A fast spin: a single slow revolution reads as the mesh being out of
             // place rather than a dance.
-            float spin = beat * 0.39473686f * 2160f;
+            float spin = beat * RaveBeat.Seconds * SealRave.SpinDegreesPerSecond;
             _visual.localRotation = Quaternion.Euler(0f, spin, 0f);
 
             // Bobs up and down, floating above the ground.
@@ -581,7 +581,7 @@ namespace RiftMagic.Companion.Rave
             for (int i = 0; i < _babyRenderers.Length; i++)
             {
                 if (_babyRenderers[i] == null) continue;
-                Color color = Color.HSVToRGB(Mathf.Repeat(beats * 0.39473686f * 1.5f + offset + i * 0.13f, 1f), 1f, 1f);
+                Color color = Color.HSVToRGB(Mathf.Repeat(beats * RaveBeat.Seconds * SealRave.RainbowHz + offset + i * 0.13f, 1f), SealRave.RainbowSaturation, 1f);
                 foreach (Material m in _babyRenderers[i].sharedMaterials)
                 {
                     if (m == null) continue;
@@ -589,7 +589,7 @@ namespace RiftMagic.Companion.Rave
                     if (m.HasProperty("_EmissionColor"))
                     {
                         m.EnableKeyword("_EMISSION");
-                        m.SetColor("_EmissionColor", color * 0.45f);
+                        m.SetColor("_EmissionColor", color * SealRave.RainbowGlow);
                     }
                 }
             }
@@ -622,8 +622,8 @@ namespace RiftMagic.Companion.Rave
 
             // Keeps to a spot a little off the centre, facing it.
             Vector3 back = _centre - transform.position; back.y = 0;
-            Vector3 target = _centre - back.normalized * 2.2f - transform.position; target.y = 0;
-            if (target.magnitude > WanderShare)
+            Vector3 target = _centre - back.normalized * RaveCrowd.BabyTo - transform.position; target.y = 0;
+            if (target.magnitude > 0.4f)
             {
                 _character.SetMoveDir(target.normalized);
                 _character.SetRun(false);
@@ -648,9 +648,9 @@ namespace RiftMagic.Companion.Rave
             // A population that dances perfectly in lockstep goes in and out of frame
             // together - so the Greydwarves are each dropped into the clip somewhere of
             // their own the first time they play. After that the schedule owns the pose.
-            if (_role == RaveRole.Greydwarf && !_offset && state.length > 0.1f && Time.time > _startedAt + 0.5f)
+            if (_role == RaveRole.Greydwarf && !_droppedIntoClip && state.length > 0.1f && Time.time > _startedAt + 0.5f)
             {
-                _offset = true;
+                _droppedIntoClip = true;
                 _animator.Play(state.fullPathHash, 0, Mathf.Repeat((float)(_seed * 0.618 % 1), 1f));
             }
 
@@ -671,7 +671,7 @@ namespace RiftMagic.Companion.Rave
             _animator.speed = _speed;
         }
 
-        private float NaturalLength(UnityEngine.AnimatorStateInfo state)
+        private float NaturalLength(AnimatorStateInfo state)
         {
             AnimatorClipInfo[] clips = _animator.GetCurrentAnimatorClipInfo(0);
             if (clips.Length > 0 && clips[0].clip != null && clips[0].clip.length > 0.05f)
@@ -709,7 +709,7 @@ namespace RiftMagic.Companion.Rave
 
             if (_role == RaveRole.BabySeal) { DriveBaby(); return; }
 
-            float s = (float)(RaveBeat.Now - _start);
+            float elapsed = (float)(RaveBeat.Now - _start);
 
             // Each does its own movement - walking, flying, or standing facing the middle.
             switch (_role)
@@ -717,8 +717,8 @@ namespace RiftMagic.Companion.Rave
                 case RaveRole.Elaking:
                 {
                     // A circle each around the centre, with the radius swaying.
-                    float angle = _slot * Mathf.PI * 2f / 15f + s * 0.9f;
-                    float radius = Mathf.Lerp(4.5f, 11.5f, Mathf.Repeat((float)(_seed * 0.618 % 1), 1f)) + 1.5f * Mathf.Sin(s * 1.3f + _slot);
+                    float angle = _slot * Mathf.PI * 2f / RaveCrowd.Elakings + elapsed * 0.9f;
+                    float radius = Mathf.Lerp(4.5f, 11.5f, Mathf.Repeat((float)(_seed * 0.618 % 1), 1f)) + 1.5f * Mathf.Sin(elapsed * 1.3f + _slot);
                     Head(_centre + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * radius, true);
                     return;
                 }
@@ -727,8 +727,8 @@ namespace RiftMagic.Companion.Rave
                 {
                     // She keeps flying, circling in one of three bands of height.
                     if (!_character.IsFlying()) _character.TakeOff(); // idempotent, and re-takes-off after landing
-                    float angle = _slot * Mathf.PI * 2f / 9f + s * 0.5f;
-                    float band = 8f + _slot % 3 * 3f, height = 9f + _slot % 3 * 2.5f + Mathf.Sin(s * 0.8f + _slot) * 2f;
+                    float angle = _slot * Mathf.PI * 2f / RaveCrowd.Witches + elapsed * 0.5f;
+                    float band = 8f + _slot % 3 * 3f, height = 9f + _slot % 3 * 2.5f + Mathf.Sin(elapsed * 0.8f + _slot) * 2f;
                     Head(_centre + new Vector3(Mathf.Cos(angle) * band, height, Mathf.Sin(angle) * band), true);
                     return;
                 }
@@ -776,7 +776,7 @@ namespace RiftMagic.Companion.Rave
         {
             // Only Greydwarves wander, in about four blocks of ten.
             if (_role != RaveRole.Greydwarf || beats < 0f) return false;
-            int block = Mathf.FloorToInt((beats + _emotePhase) / EmoteBeats);
+            int block = Mathf.FloorToInt((beats + _emotePhase) / WanderBeats);
             System.Random random = new System.Random(_seed ^ block * 104729);
             return random.NextDouble() < WanderShare;
         }
@@ -784,7 +784,7 @@ namespace RiftMagic.Companion.Rave
         /// <summary>Somewhere inside the arena, picked once per block of beats and not per frame.</summary>
         private Vector3 WanderSpot(float beats)
         {
-            int block = Mathf.FloorToInt((beats + _emotePhase) / EmoteBeats);
+            int block = Mathf.FloorToInt((beats + _emotePhase) / WanderBeats);
             System.Random r = new System.Random(_seed ^ block * 7907 ^ 0x3A7);
             float angle = (float)r.NextDouble() * Mathf.PI * 2f;
             float distance = 3f + (float)r.NextDouble() * 14f;
@@ -792,7 +792,7 @@ namespace RiftMagic.Companion.Rave
         }
 
         /// <summary>The roles that switch between emotes through the song.</summary>
-        private bool IsKrigen => (_role >= RaveRole.Elaking && _role <= RaveRole.ElakingDance)
+        private bool SwitchesEmotes => (_role >= RaveRole.Elaking && _role <= RaveRole.ElakingDance)
             || (_role >= RaveRole.BabyElaking && _role <= RaveRole.GreydwarfShaman);
 
         /// <summary>
@@ -801,9 +801,9 @@ namespace RiftMagic.Companion.Rave
         /// </summary>
         private string PickEmote(int block)
         {
-            int day = block >= 0 ? block / 2 : (block - 1) / 2;
-            System.Random dayType = new System.Random(_seed ^ day * 6271 ^ 0x51ED);
-            if (dayType.NextDouble() < 0.6) return "dance";
+            int pair = block >= 0 ? block / 2 : (block - 1) / 2;
+            System.Random pairRandom = new System.Random(_seed ^ pair * 6271 ^ 0x51ED);
+            if (pairRandom.NextDouble() < 0.6) return "dance";
 
             System.Random r = new System.Random(_seed ^ block * 7919);
             double pick = r.NextDouble();
