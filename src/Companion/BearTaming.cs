@@ -272,13 +272,13 @@ namespace RiftMagic.Companion
             {
                 if (!__result || Live.Count == 0) return;
 
-                var bjorn = __instance.GetComponent<BearTaming>();
-                if (bjorn == null || bjorn._lure == null || bjorn._character.IsTamed()) return;
+                var bear = __instance.GetComponent<BearTaming>();
+                if (bear == null || bear._lure == null || bear._character.IsTamed()) return;
                 if (__instance.IsSleeping() || __instance.m_consumeTarget != null) return;
 
-                var target = bjorn._lure.transform.position;
-                var distance = Vector3.Distance(target, bjorn.transform.position);
-                var stopAt = FollowStop + bjorn._bodyRadius;
+                var target = bear._lure.transform.position;
+                var distance = Vector3.Distance(target, bear.transform.position);
+                var stopAt = FollowStop + bear._bodyRadius;
 
                 if (distance > stopAt)
                     __instance.MoveTo(dt, target, stopAt, distance > FollowRunDistance);

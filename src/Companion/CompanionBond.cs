@@ -136,16 +136,16 @@ namespace RiftMagic.Companion
         {
             var zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(companion) : null;
             var instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(companion) : null;
-            var persuasive = instance != null ? instance.GetComponent<Character>() : null;
-            if (persuasive != null && persuasive.GetLevel() != level)
+            var character = instance != null ? instance.GetComponent<Character>() : null;
+            if (character != null && character.GetLevel() != level)
             {
-                persuasive.m_level = level;
-                persuasive.m_onLevelSet?.Invoke(level);
+                character.m_level = level;
+                character.m_onLevelSet?.Invoke(level);
             }
 
             if (instance != null)
             {
-                var position = persuasive != null ? persuasive.GetCenterPoint() : instance.transform.position;
+                var position = character != null ? character.GetCenterPoint() : instance.transform.position;
                 RiftEffects.PlayLocal("vfx_skilllevelup", position);
                 RiftEffects.PlayLocal("sfx_levelup", position);
             }
@@ -157,7 +157,7 @@ namespace RiftMagic.Companion
             if (!mine && !nearby) return;
 
             var name = zdo?.GetString(ZDOVars.s_tamedName, "");
-            if (string.IsNullOrEmpty(name) && persuasive != null) name = Localization.instance.Localize(persuasive.m_name);
+            if (string.IsNullOrEmpty(name) && character != null) name = Localization.instance.Localize(character.m_name);
             var loc = Localization.instance;
             LingeringMessage.Show(loc.Localize("$riftmagic_pet_bond_grows") + "\n" + name + " " + loc.Localize("$riftmagic_pet_loves_you"), 6f);
         }

@@ -162,10 +162,10 @@ namespace RiftMagic.Companion
                     default: return false;
                 }
             }
-            if (!TryParseValue(Convert.ToSingle(entry.BoxedValue, CultureInfo.InvariantCulture), text, out float value2)) { return false; }
+            if (!TryParseValue(Convert.ToSingle(entry.BoxedValue, CultureInfo.InvariantCulture), text, out float parsed)) { return false; }
             value = entry.SettingType == typeof(int)
-                ? (object)Mathf.Max(0, Mathf.RoundToInt(value2))
-                : value2;
+                ? (object)Mathf.Max(0, Mathf.RoundToInt(parsed))
+                : parsed;
             return true;
         }
 

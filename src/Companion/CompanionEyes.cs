@@ -108,8 +108,7 @@ namespace RiftMagic.Companion
             _headRest = Quaternion.identity;
             if (_head != null)
             {
-                CompanionRig.RestPose(_root, _head, out _, out Quaternion headRest);
-                _headRest = headRest;
+                CompanionRig.RestPose(_root, _head, out _, out _headRest);
             }
 
             string name = Utils.GetPrefabName(_root.gameObject);
@@ -248,9 +247,9 @@ namespace RiftMagic.Companion
             // The eyes are handed whatever camera is looking at them now.
             Transform cam = GameCamera.instance != null ? GameCamera.instance.transform
                 : Camera.main != null ? Camera.main.transform : null;
-            float trust = Mathf.Max(0.001f, transform.lossyScale.x);
-            Visuals.EyeGlow.Place(_left, leftSpot, size, trust, cam);
-            Visuals.EyeGlow.Place(_right, rightSpot, size, trust, cam);
+            float inherited = Mathf.Max(0.001f, transform.lossyScale.x);
+            Visuals.EyeGlow.Place(_left, leftSpot, size, inherited, cam);
+            Visuals.EyeGlow.Place(_right, rightSpot, size, inherited, cam);
 
             if (_light != null)
             {
@@ -264,7 +263,7 @@ namespace RiftMagic.Companion
             }
             for (int i = 0; i < _extra.Length && i < _species.ExtraEyes.Length; i++)
             {
-                PlaceExtra(i, scale, flicker, trust, cam);
+                PlaceExtra(i, scale, flicker, inherited, cam);
             }
         }
 
@@ -294,9 +293,8 @@ namespace RiftMagic.Companion
             Vector3 across = turn * Vector3.right * (extra.Pair.Spacing * 0.5f * unit);
             float size = Mathf.Max(0.005f, extra.Pair.Size) * unit * flicker;
             // A re-aim is a turn about the bone's own up, so it carries with a body that leans.
-            Vector3 axis = turn * Vector3.up;
-            Visuals.EyeGlow.Place(extra.Left, Turn(root + lift - across, root, axis, extra.Pair.Rotate), size, inherited, cam);
-            Visuals.EyeGlow.Place(extra.Right, Turn(root + lift + across, root, axis, extra.Pair.Rotate), size, inherited, cam);
+            Visuals.EyeGlow.Place(extra.Left, Turn(root + lift - across, root, up, extra.Pair.Rotate), size, inherited, cam);
+            Visuals.EyeGlow.Place(extra.Right, Turn(root + lift + across, root, up, extra.Pair.Rotate), size, inherited, cam);
         }
 
         /// <summary>Turn <paramref name="point"/> about <paramref name="pivot"/> by <paramref name="degrees"/> around <paramref name="axis"/>.</summary>

@@ -150,11 +150,11 @@ namespace RiftMagic.Companion
                 return false;
             }
             float sea = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-            Vector3 point2 = player.transform.position - player.transform.forward * LandBehind;
-            point2 = RiftGround.Settle(point2 + Vector3.up * 1.5f, 8f);
-            if (point2.y > sea - 0.2f)
+            Vector3 behind = player.transform.position - player.transform.forward * LandBehind;
+            behind = RiftGround.Settle(behind + Vector3.up * 1.5f, 8f);
+            if (behind.y > sea - 0.2f)
             {
-                point = point2;
+                point = behind;
                 return true;
             }
             point = RiftGround.Settle(player.transform.position, 4f);
@@ -185,7 +185,7 @@ namespace RiftMagic.Companion
             {
                 // Its owner simulates the pet; the move is theirs to make.
                 ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), id,
-                    "RM_PetRecall", target);
+                    RiftCompanion.RecallRpc, target);
             }
             else
             {

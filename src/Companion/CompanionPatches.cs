@@ -333,14 +333,14 @@ namespace RiftMagic.Companion
                     return;
                 }
 
-                var saddle = MountedCombat.Mount(__instance);
-                if (saddle != null)
+                var mount = MountedCombat.Mount(__instance);
+                if (mount != null)
                 {
-                    if (saddle.MountAttack.Enabled && (secondaryAttack || secondaryAttackHold))
+                    if (mount.MountAttack.Enabled && (secondaryAttack || secondaryAttackHold))
                     {
                         if (secondaryAttack)
                         {
-                            saddle.MountAttack.Request(__instance);
+                            mount.MountAttack.Request(__instance);
                         }
 
                         secondaryAttack = false;

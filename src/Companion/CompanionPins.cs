@@ -163,7 +163,7 @@ namespace RiftMagic.Companion
 
             if (icon == null && ObjectDB.instance != null)
             {
-                GameObject saddle = ObjectDB.instance.GetItemPrefab("RM_RiftSaddle");
+                GameObject saddle = ObjectDB.instance.GetItemPrefab(SaddleCatalog.UniversalPrefab);
                 ItemDrop item = saddle != null ? saddle.GetComponent<ItemDrop>() : null;
                 if (item != null) icon = item.m_itemData.GetIcon();
             }

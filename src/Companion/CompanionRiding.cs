@@ -73,9 +73,9 @@ namespace RiftMagic.Companion
                 {
                     // A sea mount swims at the ride speed, running or not, and only drains
                     // the saddle's stamina while running.
-                    bool above = _character.m_run;
-                    _character.m_swimSpeed = above ? _character.m_runSpeed : _character.m_speed;
-                    _saddle.m_swimStaminaDrain = above ? _saddle.m_runStaminaDrain : 0f;
+                    bool running = _character.m_run;
+                    _character.m_swimSpeed = running ? _character.m_runSpeed : _character.m_speed;
+                    _saddle.m_swimStaminaDrain = running ? _saddle.m_runStaminaDrain : 0f;
                 }
             }
             else if (_ridden)

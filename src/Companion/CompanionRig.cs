@@ -12,17 +12,17 @@ namespace RiftMagic.Companion
         // the first with "head" and without "end" in its name.
         internal static Transform FindHead(Transform root)
         {
-            Transform widest = null, widestExact = null;
+            Transform containsHead = null, endsWithHead = null;
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
             {
                 string name = t.name.ToLowerInvariant();
                 if (!name.Contains("head")) continue;
 
                 if (name == "head") return t;
-                if (widestExact == null && name.EndsWith("head")) widestExact = t;
-                if (widest == null && !name.Contains("end")) widest = t;
+                if (endsWithHead == null && name.EndsWith("head")) endsWithHead = t;
+                if (containsHead == null && !name.Contains("end")) containsHead = t;
             }
-            return widestExact != null ? widestExact : widest;
+            return endsWithHead != null ? endsWithHead : containsHead;
         }
 
         // The creature's own bones, in hierarchy order, without repeats.

@@ -67,8 +67,8 @@ namespace RiftMagic.Companion
             _aoe.m_hitFriendly = false;
 
             // Only faster than halfway from walk to run does it hit characters at all.
-            float runSpeed = (_character.m_speed + _character.m_runSpeed) * 0.5f;
-            _aoe.m_hitCharacters = _body.linearVelocity.magnitude > runSpeed;
+            float hitSpeed = (_character.m_speed + _character.m_runSpeed) * 0.5f;
+            _aoe.m_hitCharacters = _body.linearVelocity.magnitude > hitSpeed;
         }
 
         internal void Restore()

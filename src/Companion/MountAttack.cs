@@ -547,7 +547,7 @@ namespace RiftMagic.Companion
                 {
                     hit.m_damage.m_blunt = (_dashEmpowered ? 80f : 50f) * DamageScale;
                 }
-                hit.m_staggerMultiplier = pounce ? 1.5f : DashReach;
+                hit.m_staggerMultiplier = pounce ? 1.5f : 2.5f;
                 hit.m_point = target.GetCenterPoint();
 
                 target.Damage(hit);

@@ -144,8 +144,7 @@ namespace RiftMagic.Companion
                 }
 
                 MountEitrBar.SetActive(true);
-                float v = Mathf.Clamp01(pet.FoodEitr / pet.FoodEitrMax);
-                _bar.SetValue(v);
+                _bar.SetValue(Mathf.Clamp01(pet.FoodEitr / pet.FoodEitrMax));
                 if (_text != null)
                 {
                     _text.text = Mathf.CeilToInt(pet.FoodEitr).ToString();

@@ -280,10 +280,10 @@ namespace RiftMagic.Companion
             }
 
             _tickTimer += Time.deltaTime;
-            if (_tickTimer < 1f) return;
+            if (_tickTimer < TickInterval) return;
             _tickTimer = 0f;
 
-            OwnerTick(1f);
+            OwnerTick(TickInterval);
         }
 
         /// <summary>Whether a rift saddle binds this creature to a player.</summary>
@@ -697,7 +697,7 @@ namespace RiftMagic.Companion
             }
 
             _regenTimer += dt;
-            if (_regenTimer >= 10f)
+            if (_regenTimer >= RegenInterval)
             {
                 _regenTimer = 0f;
                 float regen = food.Regen();
@@ -1118,9 +1118,9 @@ namespace RiftMagic.Companion
             // player's other companions are sent home.
             _tameable.m_petEffect.Create(transform.position, transform.rotation);
             PushHome(_pressUser);
-            bool followed = string.IsNullOrEmpty(_nview.GetZDO().GetString(ZDOVars.s_follow, ""));
+            bool wasFollowingNobody = string.IsNullOrEmpty(_nview.GetZDO().GetString(ZDOVars.s_follow, ""));
             _tameable.Command(_pressUser);
-            if (followed) CompanionStable.RequestOthersHome(_pressUser, _nview.GetZDO().m_uid);
+            if (wasFollowingNobody) CompanionStable.RequestOthersHome(_pressUser, _nview.GetZDO().m_uid);
         }
 
         /// <summary>Mounts through the saddle's own Interact.</summary>
@@ -1262,7 +1262,7 @@ namespace RiftMagic.Companion
         private void UpdateHomeRefresh(float dt)
         {
             _homeTimer += dt;
-            if (_homeTimer < 5f) return;
+            if (_homeTimer < HomeRefreshInterval) return;
             _homeTimer = 0f;
 
             var player = Player.m_localPlayer;
@@ -1434,9 +1434,9 @@ namespace RiftMagic.Companion
 
         private static string FormatTime(float seconds)
         {
-            return seconds < TogetherRange
+            return seconds < 60f
                 ? Mathf.CeilToInt(seconds) + "s"
-                : Mathf.CeilToInt(seconds / TogetherRange) + "m";
+                : Mathf.CeilToInt(seconds / 60f) + "m";
         }
     }
 }

@@ -229,13 +229,13 @@ namespace RiftMagic.Companion
         private static bool Find(long playerId, out Vector3 at)
         {
             at = Vector3.zero;
-            var zDos = new List<ZDO>();
+            var beacons = new List<ZDO>();
             int sector = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Prefab, zDos, ref sector)) { }
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Prefab, beacons, ref sector)) { }
 
             // Several can exist after one is removed on the server, when the removal never fully
             // lands. The newest answers for the most recent placement, which is the beacon in the world.
-            var own = zDos.Where(z => z.GetLong(ZDOVars.s_creator, 0) == playerId)
+            var own = beacons.Where(z => z.GetLong(ZDOVars.s_creator, 0) == playerId)
                           .OrderByDescending(z => z.m_uid.ID)
                           .FirstOrDefault();
             if (own == null) return false;

@@ -181,7 +181,7 @@ namespace RiftMagic.Companion
             // fly direction with the up normal vector, otherwise straight up.
             Vector3 dropDirection = Vector3.up;
 
-            if (flyDirection.magnitude > SpineBand)
+            if (flyDirection.magnitude > 0.1f)
             {
                 flyDirection.y = 0f;
                 dropDirection += flyDirection.normalized;
@@ -215,12 +215,12 @@ namespace RiftMagic.Companion
                 return null;
             }
 
-            if (!Shaded.TryGetValue(toward, out Dictionary<Material, Material> bought))
+            if (!Shaded.TryGetValue(toward, out Dictionary<Material, Material> copies))
             {
-                Shaded[toward] = bought = new Dictionary<Material, Material>();
+                Shaded[toward] = copies = new Dictionary<Material, Material>();
             }
 
-            if (bought.TryGetValue(source, out Material shared))
+            if (copies.TryGetValue(source, out Material shared))
             {
                 return shared;
             }
@@ -236,7 +236,7 @@ namespace RiftMagic.Companion
                 shared.SetColor("_Color", shade);
             }
 
-            bought[source] = shared;
+            copies[source] = shared;
             return shared;
         }
 
@@ -802,13 +802,13 @@ namespace RiftMagic.Companion
                 return null;
             }
 
-            GameObject setting = new GameObject("RM_Saddle");
-            setting.SetActive(false);
-            setting.transform.SetParent(creature, false);
+            GameObject holder = new GameObject("RM_Saddle");
+            holder.SetActive(false);
+            holder.transform.SetParent(creature, false);
 
             // The visual is offset so the model's spine is the holder's origin.
             Transform visual = new GameObject("visual").transform;
-            visual.SetParent(setting.transform, false);
+            visual.SetParent(holder.transform, false);
             visual.localPosition = -model.Rest;
 
             foreach (Part part in model.Parts)
@@ -837,23 +837,23 @@ namespace RiftMagic.Companion
             Bounds box = model.Bounds;
             box.center -= model.Rest;
 
-            BoxCollider ridable = setting.AddComponent<BoxCollider>();
+            BoxCollider ridable = holder.AddComponent<BoxCollider>();
             ridable.isTrigger = true;
             ridable.center = box.center;
-            ridable.size = Vector3.Max(box.size, Vector3.one * SpineBand);
-            setting.layer = creature.gameObject.layer;
+            ridable.size = Vector3.Max(box.size, Vector3.one * 0.1f);
+            holder.layer = creature.gameObject.layer;
 
             // Where a rider sits.
             Transform seat = new GameObject("seat").transform;
-            seat.SetParent(setting.transform, false);
+            seat.SetParent(holder.transform, false);
             seat.localPosition = model.Seat - model.Rest;
 
             // Motes above the back.
-            RiftMotes.Attach(setting.transform, AboveSpine(box), RiftConfig.SaddleMotes.Value, null);
+            RiftMotes.Attach(holder.transform, AboveSpine(box), RiftConfig.SaddleMotes.Value, null);
 
-            setting.AddComponent<BoneFollower>();
+            holder.AddComponent<BoneFollower>();
 
-            Sadle saddle = setting.AddComponent<Sadle>();
+            Sadle saddle = holder.AddComponent<Sadle>();
             CopyRidingSettings(saddle);
             saddle.m_attachPoint = seat;
 
@@ -1006,11 +1006,11 @@ namespace RiftMagic.Companion
                 }
             }
 
-            if (icon == null && IconWithoutTrophy.TryGetValue(prefab, out string trophy) && ObjectDB.instance != null)
+            if (icon == null && IconWithoutTrophy.TryGetValue(prefab, out string standInName) && ObjectDB.instance != null)
             {
-                GameObject displaced = ObjectDB.instance.GetItemPrefab(trophy);
+                GameObject standIn = ObjectDB.instance.GetItemPrefab(standInName);
 
-                icon = displaced != null ? FirstIcon(displaced.GetComponent<ItemDrop>()) : null;
+                icon = standIn != null ? FirstIcon(standIn.GetComponent<ItemDrop>()) : null;
             }
 
             if (icon == null && drops != null)
@@ -1118,9 +1118,9 @@ namespace RiftMagic.Companion
             Bounds shape = rest != null ? LocalBounds(rest, rest.parent) : new Bounds(Vector3.zero, Vector3.one * 0.5f);
 
             float width = Mathf.Max(0.01f, Mathf.Min(shape.size.x, shape.size.z));
-            float base_ = Mathf.Clamp(body.size.x * WidthFraction / width, 0.02f, 5f);
+            float autoScale = Mathf.Clamp(body.size.x * WidthFraction / width, 0.02f, 5f);
 
-            float scale = base_ * species.SaddleScaleValue * s;
+            float scale = autoScale * species.SaddleScaleValue * s;
 
             // On its back, with the species' own offsets.
             float back = body.min.y + body.size.y * BackFraction;
@@ -1153,7 +1153,7 @@ namespace RiftMagic.Companion
             {
                 Jotunn.Logger.LogInfo(
                     $"Rift saddle fitted to {species.Prefab}: body {body.size} centred {body.center}, back at {back:0.##}; " +
-                    $"saddle model {shape.size} -> automatic scale {base_:0.###}, x{s:0.##} for its stars; " +
+                    $"saddle model {shape.size} -> automatic scale {autoScale:0.###}, x{s:0.##} for its stars; " +
                     $"rides on bone '{(bone != null ? bone.name : "none")}'. " +
                     $"Tune under [Rift Companion: {species.Prefab}].");
             }

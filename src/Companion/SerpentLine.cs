@@ -446,9 +446,9 @@ namespace RiftMagic.Companion
 
         // The serpent drags the boat toward itself, with its star's strength,
         // and only half as hard while a harpoon holds it.
-        private Vector3 TowPull(Ship ship, Vector3 serpent, bool harpooned)
+        private Vector3 TowPull(Ship ship, Vector3 serpentCenter, bool harpooned)
         {
-            Vector3 toward = serpent - ship.m_body.worldCenterOfMass;
+            Vector3 toward = serpentCenter - ship.m_body.worldCenterOfMass;
             toward.y = 0f;
             if (toward.sqrMagnitude < 0.01f)
                 return Vector3.zero;

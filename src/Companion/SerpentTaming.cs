@@ -87,7 +87,7 @@ namespace RiftMagic.Companion
             {
                 if (!IsSerpent(__instance) || !__instance.IsTamed()) return true;
 
-                var ai = ((Component)__instance).GetComponent<MonsterAI>();
+                var ai = __instance.GetComponent<MonsterAI>();
                 __result = ai != null && ai.IsAlerted() ? "$hud_tamefrightened" : "$hud_tamehappy";
                 return false;
             }
@@ -109,8 +109,8 @@ namespace RiftMagic.Companion
                 GameObject pearl = ZNetScene.instance.GetPrefab("RM_SerpentPearl");
                 if (pearl == null) return;
 
-                var c = ((Component)__instance).GetComponent<Character>();
-                Vector3 at = c != null ? c.GetCenterPoint() : ((Component)__instance).transform.position + Vector3.up;
+                var c = __instance.GetComponent<Character>();
+                Vector3 at = c != null ? c.GetCenterPoint() : __instance.transform.position + Vector3.up;
                 ItemDrop.OnCreateNew(Object.Instantiate(pearl, at, Quaternion.identity), false);
             }
         }

@@ -117,7 +117,7 @@ namespace RiftMagic.Companion
                 Vector3 direction = pull.normalized;
 
                 // Lean grows with how hard the serpent is pulling, up to MaxHeel.
-                float effort = Mathf.Clamp01(pull.magnitude / 9f);
+                float effort = Mathf.Clamp01(pull.magnitude / SerpentLine.TowAcceleration);
                 Heel(__instance, direction * (Mathf.Sin(MaxHeel * Mathf.Deg2Rad) * effort));
 
                 // No more force once the ship moves along the pull at the tow's top speed.
