@@ -40,8 +40,8 @@ namespace RiftMagic.Items
         internal static void Register()
         {
             // Burst and cloud go first: the bolt and the cast carry them.
-            GameObject burst = BuildBolt(StaffBuilder.MakeSpellCarrier<GnarledBurst>(BurstPrefabName));
-            if (burst == null)
+            GameObject bolt = BuildBolt(StaffBuilder.MakeSpellCarrier<GnarledBurst>(BurstPrefabName));
+            if (bolt == null)
             {
                 return;
             }
@@ -50,7 +50,7 @@ namespace RiftMagic.Items
             GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(StaffPrefabName, StaffCloneSource);
             if (prefab == null)
             {
-                Jotunn.Logger.LogError("Could not clone 'StaffIceShards'; " + StaffPrefabName + " not registered.");
+                Jotunn.Logger.LogError("Could not clone '" + StaffCloneSource + "'; " + StaffPrefabName + " not registered.");
                 return;
             }
 
@@ -69,7 +69,7 @@ namespace RiftMagic.Items
             IconMaker.RenderIcon(prefab, shared);
 
             // The eitr rides each cast (config 'Cost').
-            StaffBuilder.ConfigureProjectileCast(shared.m_attack, burst, RiftConfig.GnarledBoltEitrCost.Value);
+            StaffBuilder.ConfigureProjectileCast(shared.m_attack, bolt, RiftConfig.GnarledBoltEitrCost.Value);
 
             // The summon pose is borrowed; a clone of the primary is the fallback.
             shared.m_secondaryAttack = StaffBuilder.BorrowAttack(SummonAnimationSource)

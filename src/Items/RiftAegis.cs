@@ -60,7 +60,7 @@ namespace RiftMagic.Items
         /// </summary>
         internal static int EffectHash
         {
-            get { return "RM_SE_RiftAegis".GetStableHashCode(); }
+            get { return SE_RiftAegis.EffectName.GetStableHashCode(); }
         }
 
         /// <summary>
@@ -87,9 +87,8 @@ namespace RiftMagic.Items
                 _saveEffects = shared.m_fullAdrenalineSE.m_startEffects;
             }
 
-            const string EffectName = "RM_SE_RiftAegis";
             SE_RiftAegis effect = ScriptableObject.CreateInstance<SE_RiftAegis>();
-            effect.name = EffectName;
+            effect.name = SE_RiftAegis.EffectName;
             effect.m_name = "$riftmagic_se_aegis";
             effect.m_category = string.Empty;
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
@@ -184,7 +183,7 @@ namespace RiftMagic.Items
         /// </summary>
         internal static TimeSpan Cooldown
         {
-            get { return TimeSpan.FromMinutes((double)Mathf.Max(0f, RiftConfig.AegisCooldownMinutes.Value)); }
+            get { return TimeSpan.FromMinutes(Mathf.Max(0f, RiftConfig.AegisCooldownMinutes.Value)); }
         }
 
         /// <summary>

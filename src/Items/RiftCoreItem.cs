@@ -54,9 +54,9 @@ namespace RiftMagic.Items
                 ParticleSystem.MainModule main = particles.main;
                 main.startColor = new ParticleSystem.MinMaxGradient(Glow);
             }
-            foreach (UnityEngine.Light point in prefab.GetComponentsInChildren<UnityEngine.Light>(true))
+            foreach (UnityEngine.Light light in prefab.GetComponentsInChildren<UnityEngine.Light>(true))
             {
-                point.color = Glow;
+                light.color = Glow;
             }
 
             // Shared data before the icon render.

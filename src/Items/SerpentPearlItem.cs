@@ -173,8 +173,8 @@ namespace RiftMagic.Items
                 Bounds local = filter.sharedMesh.bounds;
                 Matrix4x4 toRoot = go.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                 Vector3 position = toRoot.MultiplyPoint3x4(local.center);
-                Vector3 half = toRoot.MultiplyVector(local.size);
-                Bounds transformed = new Bounds(position, half);
+                Vector3 size = toRoot.MultiplyVector(local.size);
+                Bounds transformed = new Bounds(position, size);
                 transformed.size = new Vector3(Mathf.Abs(transformed.size.x), Mathf.Abs(transformed.size.y), Mathf.Abs(transformed.size.z));
                 if (found)
                 {

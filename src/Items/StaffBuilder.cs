@@ -109,12 +109,12 @@ namespace RiftMagic.Items
             ParticleSystem[] systems = prefab.GetComponentsInChildren<ParticleSystem>(true);
             if (systems.Length == 0) return;
 
-            float done = 0f;
+            float longestDuration = 0f;
             foreach (ParticleSystem system in systems)
-                done = Mathf.Max(done, system.main.duration);
-            if (done <= 0.01f) return;
+                longestDuration = Mathf.Max(longestDuration, system.main.duration);
+            if (longestDuration <= 0.01f) return;
 
-            float speed = Mathf.Clamp(done / targetSeconds, 0.05f, 1f);
+            float speed = Mathf.Clamp(longestDuration / targetSeconds, 0.05f, 1f);
             foreach (ParticleSystem system in systems)
             {
                 ParticleSystem.MainModule main = system.main;
@@ -126,7 +126,7 @@ namespace RiftMagic.Items
             foreach (Animator animator in prefab.GetComponentsInChildren<Animator>(true))
                 animator.speed = speed;
 
-            Jotunn.Logger.LogInfo($"Stretched '{prefab.name}' effect ({done:0.##}s) over {targetSeconds:0.##}s at {speed:0.###}x.");
+            Jotunn.Logger.LogInfo($"Stretched '{prefab.name}' effect ({longestDuration:0.##}s) over {targetSeconds:0.##}s at {speed:0.###}x.");
         }
 
         /// <summary>
@@ -199,13 +199,13 @@ namespace RiftMagic.Items
                 main.startColor = new ParticleSystem.MinMaxGradient(tint);
             }
 
-            float s = Mathf.Clamp(RiftConfig.StaffGlowScale.Value, 0f, 1.4f);
+            float glowScale = Mathf.Clamp(RiftConfig.StaffGlowScale.Value, 0f, 1.4f);
 
             foreach (Light light in prefab.GetComponentsInChildren<Light>(true))
             {
                 light.color = tint;
-                light.range = light.range * s;
-                light.intensity = light.intensity * s;
+                light.range = light.range * glowScale;
+                light.intensity = light.intensity * glowScale;
             }
         }
     }

@@ -80,8 +80,8 @@ public class BlinkSpell : MonoBehaviour, IProjectile
         MoveInstantly(player, target);
 
         Vector3 lift = footOffset * 0.6f;
-        Harvest.RiftEffects.Play("vfx_spawn_small", from + lift);
-        Harvest.RiftEffects.Play("vfx_spawn_small", target + lift);
+        Harvest.RiftEffects.Play(Harvest.RiftEffects.Blink, from + lift);
+        Harvest.RiftEffects.Play(Harvest.RiftEffects.Blink, target + lift);
         Visuals.TrailFx.Trail(from + lift, target + lift);
 
         // Blinking trains the caster's rift school.

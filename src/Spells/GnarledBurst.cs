@@ -22,7 +22,7 @@ public class GnarledBurst : MonoBehaviour, IProjectile
                 RiftConfig.GnarledBoltPoison.Value,
                 RiftConfig.GnarledBoltHeal.Value,
                 owner);
-            RiftEffects.Play("vfx_poisonarrow_hit", transform.position);
+            RiftEffects.Play(RiftEffects.PoisonHit, transform.position);
         }
         catch (Exception ex)
         {

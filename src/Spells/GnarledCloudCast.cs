@@ -119,7 +119,7 @@ public class GnarledCloud : MonoBehaviour
         if (_timer > 0f) return;
 
         _timer = Mathf.Max(0.1f, RiftConfig.GnarledCloudInterval.Value);
-        RiftEffects.Play("vfx_BombBlob_explode_poison", transform.position);
+        RiftEffects.Play(RiftEffects.PoisonCloud, transform.position);
         EffectRegistry.ApplyToArea(transform.position,
             Mathf.Max(0.1f, RiftConfig.GnarledCloudRadius.Value),
             RiftConfig.GnarledCloudPoison.Value,

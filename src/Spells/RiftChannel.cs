@@ -120,18 +120,18 @@ internal static class RiftChannel
     private static Mode DesiredMode(Player player, ItemDrop.ItemData item)
     {
         bool hasAnchor = HasAnchor(item);
-        bool attack = player.m_attackHold;
-        bool block = player.m_secondaryAttackHold;
+        bool primaryHeld = player.m_attackHold;
+        bool secondaryHeld = player.m_secondaryAttackHold;
 
         if (_latched)
         {
-            if (attack || block) return Mode.None;
+            if (primaryHeld || secondaryHeld) return Mode.None;
             _latched = false;
         }
 
-        if (!block) return Mode.None;
+        if (!secondaryHeld) return Mode.None;
 
-        return attack ? (hasAnchor ? Mode.Cancel : Mode.Rift) : Mode.Rift;
+        return primaryHeld ? (hasAnchor ? Mode.Cancel : Mode.Rift) : Mode.Rift;
     }
 
     private static float Duration()
@@ -245,7 +245,7 @@ internal static class RiftChannel
         Vector3 anchor = RiftAiming.AimPoint(player, Vector3.zero);
         RiftAnchor.Set(item, anchor);
         RiftAnchorMarker.Place(item, anchor);
-        RiftEffects.Play("vfx_spawn_small", anchor);
+        RiftEffects.Play(RiftEffects.AnchorSet, anchor);
         RiftAiming.Message("$riftmagic_msg_anchorset " + RiftAnchor.Describe(anchor));
     }
 
@@ -265,22 +265,22 @@ internal static class RiftChannel
         }
 
         // Fire at the cube the cast sigil already showed, not a fresh hit test.
-        Vector3 face = _center;
+        Vector3 center = _center;
         HarvestManifest manifest;
         try
         {
-            manifest = RiftHarvester.Harvest(face, player);
+            manifest = RiftHarvester.Harvest(center, player);
         }
         catch (Exception ex)
         {
-            Logger.LogError($"Rift harvest failed at {face}: {ex}");
+            Logger.LogError($"Rift harvest failed at {center}: {ex}");
             RiftAiming.Message("$riftmagic_msg_failed");
             return;
         }
 
-        foreach (string loss in manifest.Notices)
+        foreach (string notice in manifest.Notices)
         {
-            RiftAiming.Message(loss);
+            RiftAiming.Message(notice);
         }
 
         if (manifest.IsEmpty && manifest.BossesStruck == 0)
@@ -297,7 +297,7 @@ internal static class RiftChannel
         player.UseEitr(EitrCost(player));
         float half = CubeEdge() * 0.5f;
 
-        RiftEffects.Play("vfx_RockDestroyed_large", face);
+        RiftEffects.Play(RiftEffects.DissolveLarge, center);
         if (manifest.IsEmpty)
         {
             RiftFx.Broadcast(_sigilPoint, _sigilPoint, half, -1f);

@@ -120,14 +120,14 @@ namespace RiftMagic.Spells
                 Player player = Player.m_localPlayer;
                 float factor = RiftMastery.EitrFactor(player);
                 var culture = System.Globalization.CultureInfo.InvariantCulture;
-                string advice = "\n\n$riftmagic_mastery_blink: <color=orange>"
+                string masteryText = "\n\n$riftmagic_mastery_blink: <color=orange>"
                     + RiftMastery.BlinkRange(player, qualityLevel).ToString("0.#", culture) + " m</color>, $riftmagic_mastery_cast <color=orange>"
                     + RiftMastery.BlinkCastSpeed(player, qualityLevel).ToString("0.##", culture) + "x</color>\n$riftmagic_mastery_eitr: $riftmagic_mastery_blinkcost <color=#8fd3ff>"
                     + (RiftConfig.BlinkEitrCost.Value * factor).ToString("0.#", culture) + "</color>, $riftmagic_mastery_riftcost <color=#8fd3ff>"
                     + (RiftConfig.RiftEitrCost.Value * factor).ToString("0", culture) + "</color>\n$riftmagic_mastery_channel <color=orange>"
                     + (RiftConfig.RiftChannelSeconds.Value * RiftMastery.ChannelFactor(player)).ToString("0.#", culture) + " s</color>";
 
-                __result += Localization.instance != null ? Localization.instance.Localize(advice) : advice;
+                __result += Localization.instance != null ? Localization.instance.Localize(masteryText) : masteryText;
             }
         }
 
