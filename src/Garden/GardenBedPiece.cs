@@ -335,8 +335,8 @@ namespace RiftMagic.Garden
         /// </summary>
         private static void BuildSoil(Transform bed, Transform visual, int layer, Material[] beamMaterials)
         {
-            float hx = Length * 0.5f - 0.2f;
-            float hz = Width * 0.5f - 0.2f;
+            float hx = Length * 0.5f - Rim;
+            float hz = Width * 0.5f - Rim;
 
             var mesh = new Mesh { name = "RM_GardenSoil" };
             mesh.vertices = new[]

@@ -76,7 +76,7 @@ namespace RiftMagic.Storage
         /// </summary>
         private static MeshFilter LidMesh(GameObject model)
         {
-            MeshFilter name = null;
+            MeshFilter fallback = null;
             foreach (MeshFilter filter in model.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (filter.sharedMesh == null)
@@ -87,12 +87,12 @@ namespace RiftMagic.Storage
                 {
                     return filter;
                 }
-                if (name == null)
+                if (fallback == null)
                 {
-                    name = filter;
+                    fallback = filter;
                 }
             }
-            return name;
+            return fallback;
         }
     }
 }

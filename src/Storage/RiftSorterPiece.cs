@@ -192,14 +192,14 @@ namespace RiftMagic.Storage
             for (int i = 0; i < body.Length; i++)
             {
                 Color lit = body[i];
-                float wooded = Mathf.Clamp01(metallic[i].r);
+                float metalness = Mathf.Clamp01(metallic[i].r);
                 float value = Mathf.Clamp01(0.45f + 0.9f * lit.grayscale);
                 Color gold = Gold * value;
                 Color tinted = lit * Body;
-                wood[i] = Color.Lerp(tinted, gold, wooded);
+                wood[i] = Color.Lerp(tinted, gold, metalness);
                 wood[i].a = lit.a;
                 float spot = shine != null ? shine[i].grayscale : 0f;
-                glow[i] = SpotGlow * spot + Gold * (GoldShine * wooded * (1f - spot));
+                glow[i] = SpotGlow * spot + Gold * (GoldShine * metalness * (1f - spot));
                 glow[i].a = 1f;
             }
             material.SetTexture("_MainTex", MakeTexture(skin.name + "_rift", width, height, wood, skin.wrapMode));

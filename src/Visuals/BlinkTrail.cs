@@ -80,21 +80,21 @@ namespace RiftMagic.Visuals
             for (int i = 0; i < StreakCount; i++)
             {
                 float angle = Random.value * Mathf.PI * 2f;
-                float depth = Random.Range(MinRadius, MaxRadius);
-                Vector3 ring = (perp * Mathf.Cos(angle) + bitangent * Mathf.Sin(angle)) * depth;
+                float radius = Random.Range(MinRadius, MaxRadius);
+                Vector3 ring = (perp * Mathf.Cos(angle) + bitangent * Mathf.Sin(angle)) * radius;
 
                 float tailT = Random.Range(0.00f, 0.25f);
                 float headT = Random.Range(0.75f, 1.00f);
-                float tailDepth = Random.Range(MaxRadius, 1f);
+                float headSpread = Random.Range(0.55f, 1f);
 
                 Vector3 tail = from + delta * tailT + ring;
-                Vector3 head = from + delta * headT + ring * tailDepth;
+                Vector3 head = from + delta * headT + ring * headSpread;
                 _streaks[i] = new Streak
                 {
                     Line = MakeLine(i, material, tail, head),
                     Tail = tail,
                     Head = head,
-                    Alpha = Random.Range(MaxRadius, 1f),
+                    Alpha = Random.Range(0.55f, 1f),
                     Width = Random.Range(MinWidth, MaxWidth),
                 };
             }

@@ -51,7 +51,7 @@ namespace RiftMagic.Visuals
         /// <summary>Beyond this nobody can see anything, so none is drawn.</summary>
         private const float CullDistance = 1000f;
 
-        private LightPillar.Kind _kind;
+        private Kind _kind;
         private float _radius;
         private float _delay;
 
@@ -158,7 +158,7 @@ namespace RiftMagic.Visuals
             if (_kind == Kind.Departure)
             {
                 _sigil = Sigil.Create(transform, _radius * 2f, ownMaterial: true, out _sigilMaterial);
-                if (_sigil != null) _sigil.localPosition = Vector3.up * TaperSpan;
+                if (_sigil != null) _sigil.localPosition = Vector3.up * 0.07f;
             }
 
             Apply(Evaluate(0f));
@@ -271,7 +271,7 @@ namespace RiftMagic.Visuals
             {
                 float u = t / DepartRise;
                 f.Base    = Flight * Mathf.Pow(u, 2.2f);
-                f.Taper   = Mathf.Lerp(1f, 0.04f, Ramp(0f, ArriveDescend, u));
+                f.Taper   = Mathf.Lerp(1f, 0.04f, Ramp(0f, 0.45f, u));
                 f.Width   = Mathf.Lerp(1f, 0.65f, u);
                 f.Opacity = 1f - Ramp(0.5f, 1f, u);
                 f.Light   = PeakLight * (1f - u);
@@ -320,7 +320,7 @@ namespace RiftMagic.Visuals
             {
                 float u = t / ArriveCollapse;
                 f.Width   = 1f - u * u;
-                f.Opacity = 1f - Ramp(ArriveHold, 1f, u);
+                f.Opacity = 1f - Ramp(0.3f, 1f, u);
                 f.Light   = PeakLight * (1f - u);
                 return f;
             }
