@@ -491,15 +491,15 @@ namespace RiftMagic
             config.Translations["riftmagic_notice_bossresisted"] = "Something in there was far too heavy to move.";
             config.Translations["riftmagic_notice_playerstripped"] = "You pulled the belongings of another soul through.";
 
-            foreach (KeyValuePair<string, string> pair in global::RiftMagic.Storage.RiftSorterPiece.English)
+            foreach (KeyValuePair<string, string> pair in RiftSorterPiece.English)
             {
                 config.Translations[pair.Key] = pair.Value;
             }
-            foreach (KeyValuePair<string, string> pair in global::RiftMagic.Items.RiftAegis.English)
+            foreach (KeyValuePair<string, string> pair in RiftAegis.English)
             {
                 config.Translations[pair.Key] = pair.Value;
             }
-            foreach (KeyValuePair<string, string> pair in global::RiftMagic.Garden.GardenBedPiece.English)
+            foreach (KeyValuePair<string, string> pair in GardenBedPiece.English)
             {
                 config.Translations[pair.Key] = pair.Value;
             }

@@ -137,7 +137,7 @@ namespace RiftMagic.Creatures
 
                 DropConfigs = new[]
                 {
-                    new DropConfig { Item = "RM_RiftCore", MinAmount = 1, MaxAmount = 1, Chance = 100f },
+                    new DropConfig { Item = RiftCoreItem.PrefabName, MinAmount = 1, MaxAmount = 1, Chance = 100f },
                     new DropConfig { Item = "SurtlingCore", MinAmount = 2, MaxAmount = 3, Chance = 100f },
                     new DropConfig { Item = "Eitr", MinAmount = 1, MaxAmount = 2, Chance = 50f },
                     new DropConfig { Item = TrophyName, Chance = 10f, LevelMultiplier = false },

@@ -19,8 +19,8 @@ namespace RiftMagic.Effects
 
         internal static void Register()
         {
-            var se = (SE_Regrowth)ScriptableObject.CreateInstance(typeof(SE_Regrowth));
-            se.name = "RM_Regrowth";
+            var se = ScriptableObject.CreateInstance<SE_Regrowth>();
+            se.name = SE_Regrowth.EffectName;
             se.m_name = "$riftmagic_se_regrowth";
             se.m_tooltip = "$riftmagic_se_regrowth_tooltip";
 
@@ -31,7 +31,7 @@ namespace RiftMagic.Effects
             se.m_TTLPerHeal = RiftConfig.RegrowthTTLPerHeal.Value;
 
             // Hash of the name, which is how ObjectDB looks effects up.
-            RegrowthHash = "RM_Regrowth".GetStableHashCode();
+            RegrowthHash = SE_Regrowth.EffectName.GetStableHashCode();
 
             _prototype = se;
 
@@ -100,13 +100,13 @@ namespace RiftMagic.Effects
             {
                 return;
             }
-            var man = target.GetSEMan();
-            if (man == null)
+            var sem = target.GetSEMan();
+            if (sem == null)
             {
                 return;
             }
 
-            man.AddStatusEffect(RegrowthHash, true, 0, amount);
+            sem.AddStatusEffect(RegrowthHash, true, 0, amount);
         }
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace RiftMagic.Net
                 players = online ? players : 0,
                 maxPlayers = 10,
                 playerNames = online && RiftConfig.SharePlayerNames.Value ? names : new List<string>(),
-                riftMagicVersion = "1.6.8",
+                riftMagicVersion = RiftMagicPlugin.PluginVersion,
                 valheimVersion = Version.CurrentVersion.ToString(),
             };
 

@@ -76,7 +76,7 @@ namespace RiftMagic.Net
 
         private static void Tell(string text)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ShowMessage", new object[] { 2, text });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", new object[] { (int)MessageHud.MessageType.Center, text });
         }
 
         internal class Command : ConsoleCommand
