@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>Bear taming with pies (issue 11), each bear at its own spot far from the others.</summary>
+    /// <summary>Bear taming with pies, each bear at its own spot far from the others.</summary>
     public class BearTamingTests
     {
         private static Character Bear(string prefab, Vector3 at)

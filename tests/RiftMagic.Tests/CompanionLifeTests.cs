@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>A bound rift companion's life (issue 8): follow and stance, food, bond, rescue, home, one follower, pins.</summary>
+    /// <summary>A bound rift companion's life: follow and stance, food, bond, rescue, home, one follower, pins.</summary>
     public class CompanionLifeTests : System.IDisposable
     {
         public void Dispose() => SaddleTests.ReleaseAll();

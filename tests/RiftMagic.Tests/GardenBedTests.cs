@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RiftMagic.Tests
 {
-    /// <summary>Garden Beds (issue 15), each test on its own patch of terrain.</summary>
+    /// <summary>Garden Beds, each test on its own patch of terrain.</summary>
     public class GardenBedTests
     {
         private static GameObject Spawn(string prefab, Vector3 at)

@@ -31,7 +31,7 @@ namespace RiftMagic.Tests
         }
     }
 
-    /// <summary>The Rift Sorting Chest (issue 14), each test's chests at their own spot.</summary>
+    /// <summary>The Rift Sorting Chest, each test's chests at their own spot.</summary>
     public class RiftSorterTests
     {
         private static Container Chest(string prefab, float x, float z = 0f)
