@@ -139,7 +139,7 @@ namespace RiftMagic.Companion
                 string name = z.GetString(ZDOVars.s_tamedName);
                 sent.Add(string.IsNullOrEmpty(name) ? "?" : name);
 
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, z.m_uid, "RM_PetStable", home);
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, z.m_uid, RiftCompanion.StableRpc, home);
                 if (!IsSimulated(z)) MoveUnloaded(z, home, 0L, true, null);
             }
 
@@ -220,7 +220,7 @@ namespace RiftMagic.Companion
             // Hand it to whoever is simulating it (so they flip it themselves), or move it here.
             if (IsSimulated(zdo))
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, "RM_PetSummon", target, playerName);
+                ZRoutedRpc.instance.InvokeRoutedRPC(zdo.GetOwner(), zdo.m_uid, RiftCompanion.SummonRpc, target, playerName);
             }
             else
             {

@@ -86,7 +86,7 @@ namespace RiftMagic.Companion
     /// Distance kept while following: vanilla stops with the pet's centre 3m from its owner —
     /// right against a wolf or a lox — and that gap has to grow with whatever the pet is.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(global::BaseAI), nameof(global::BaseAI.Follow))]
+    [HarmonyLib.HarmonyPatch(typeof(BaseAI), nameof(BaseAI.Follow))]
     internal static class FollowDistance
     {
         private const float VanillaStop = 3f;
@@ -98,7 +98,7 @@ namespace RiftMagic.Companion
         /// <summary>Beyond this far past the stop line the pet comes on at a run.</summary>
         private const float RunPast = 7f;
 
-        private static bool Prefix(global::BaseAI __instance, GameObject go, float dt)
+        private static bool Prefix(BaseAI __instance, GameObject go, float dt)
         {
             if (go == null || __instance.m_character == null) return true;
 

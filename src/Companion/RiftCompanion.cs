@@ -31,7 +31,7 @@ namespace RiftMagic.Companion
         private const float TogetherRange = 60f;
         private const float MaxStepPerTick = 40f;
 
-        private static readonly int EffectHash = "RM_RiftCompanion".GetStableHashCode();
+        private static readonly int EffectHash = SE_RiftCompanion.EffectName.GetStableHashCode();
 
         private static readonly HashSet<string> LoggedScaleSync = new HashSet<string>();
         private static readonly HashSet<string> LoggedFits = new HashSet<string>();
@@ -179,15 +179,15 @@ namespace RiftMagic.Companion
                 _nview.Register<string>("RM_PetFeed", RPC_Feed);
                 _nview.Register<int>("RM_PetStance", RPC_Stance);
                 _nview.Register<float, float, float>("RM_PetRider", RPC_Rider);
-                _nview.Register<float>("RM_PetXp", RPC_Xp);
+                _nview.Register<float>(CompanionBond.XpRpc, RPC_Xp);
                 _nview.Register<Vector3>(RecallRpc, RPC_Recall);
                 _nview.Register<Vector3>(StableRpc, RPC_Stable);
                 _nview.Register<Vector3, string>(SummonRpc, RPC_Summon);
 
-                _nview.Register<Vector3, bool>("RM_PetAttack", (s, l, sp) => MountAttack.RPC_Attack(s, l, sp));
-                _nview.Register<string, Vector3, Quaternion, float>("RM_PetFx", RiftMagic.Companion.MountAttack.RPC_Fx);
-                _nview.Register("RM_Peck", s => Peck.RPC_Peck(s));
-                _nview.Register<float>("RM_PetJump", (s, f) => { if (Riding != null) Riding.RPC_Jump(s, f); });
+                _nview.Register<Vector3, bool>(MountAttack.AttackRpc, (s, l, sp) => MountAttack.RPC_Attack(s, l, sp));
+                _nview.Register<string, Vector3, Quaternion, float>(MountAttack.FxRpc, MountAttack.RPC_Fx);
+                _nview.Register(CompanionPeck.PeckRpc, s => Peck.RPC_Peck(s));
+                _nview.Register<float>(CompanionRiding.JumpRpc, (s, f) => { if (Riding != null) Riding.RPC_Jump(s, f); });
             }
         }
 
@@ -718,7 +718,7 @@ namespace RiftMagic.Companion
             if (_effectPrototype == null)
             {
                 _effectPrototype = ScriptableObject.CreateInstance<SE_RiftCompanion>();
-                _effectPrototype.name = "RM_RiftCompanion";
+                _effectPrototype.name = SE_RiftCompanion.EffectName;
             }
             sem.AddStatusEffect(_effectPrototype);
         }
