@@ -73,13 +73,7 @@ namespace RiftMagic.Companion
             if (_material != null) { _left = MakeGlow("eyeL", _material); _right = MakeGlow("eyeR", _material); }
             _extra = new ExtraPair[3];
 
-            // The light has an object of its own: moving it must not carry the quads along.
-            GameObject glow = new GameObject("eyeLight");
-            glow.transform.SetParent(transform, false);
-            _light = glow.AddComponent<Light>();
-            _light.type = LightType.Point;
-            _light.color = Visuals.EyeGlow.Colour;
-            _light.shadows = LightShadows.None;
+            _light = Visuals.EyeGlow.MakeLight(transform);
         }
 
         /// <summary>Find the bones the eyes ride on; log once per species where they were found.</summary>

@@ -30,13 +30,7 @@ namespace RiftMagic.Storage
             _left = MakeGlow("eyeL", material);
             _right = MakeGlow("eyeR", material);
 
-            // The light has an object of its own: moving it must not carry the quads along.
-            GameObject glow = new GameObject("eyeLight");
-            glow.transform.SetParent(transform, false);
-            _light = glow.AddComponent<Light>();
-            _light.type = LightType.Point;
-            _light.color = EyeGlow.Colour;
-            _light.shadows = LightShadows.None;
+            _light = EyeGlow.MakeLight(transform);
         }
 
         private Transform MakeGlow(string glowName, Material material)

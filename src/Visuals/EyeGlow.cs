@@ -48,6 +48,21 @@ namespace RiftMagic.Visuals
         // ----------------------------------------------------------------
 
         /// <summary>
+        /// The eyes' point light, on an object of its own under the eyes: moving it must not
+        /// carry the glowing quads along.
+        /// </summary>
+        internal static Light MakeLight(Transform parent)
+        {
+            GameObject glow = new GameObject("eyeLight");
+            glow.transform.SetParent(parent, false);
+            Light light = glow.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = Colour;
+            light.shadows = LightShadows.None;
+            return light;
+        }
+
+        /// <summary>
         /// A soft disc in the rift's purple with a near-white core.
         /// </summary>
         /// <remarks>
